@@ -62,6 +62,8 @@ namespace KerbalMemorial
         private bool Active => ready && (UnityEngine.Object)Instance == (UnityEngine.Object)this && HighLogic.CurrentGame != null &&
             saveFolder == HighLogic.SaveFolder && !KrashIntegration.IsSimulationActive;
         internal bool IsReady => Active && initialized;
+        private static IEnumerable<ProtoCrewMember> Roster() => HighLogic.CurrentGame == null ? Enumerable.Empty<ProtoCrewMember>() :
+            HighLogic.CurrentGame.CrewRoster.Crew.Concat(HighLogic.CurrentGame.CrewRoster.Tourist);
         private static bool Lost(ProtoCrewMember.RosterStatus status) =>
             status == ProtoCrewMember.RosterStatus.Dead || status == ProtoCrewMember.RosterStatus.Missing;
         private static bool Alive(ProtoCrewMember.RosterStatus status) =>

@@ -114,14 +114,14 @@ namespace KerbalMemorial
                 MemorialWallShape shape;
                 // IsDefined rejects numeric strings that TryParse would accept but that name no
                 // shape. If wallShape is absent, the older curvedMemorial flag maps true to
-                // Concave and false to Flat; if neither key is present, the shape is unchanged.
+                // Curved and false to Flat; if neither key is present, the shape is unchanged.
                 if (Enum.TryParse(node.GetValue("wallShape"), true, out shape)
                     && Enum.IsDefined(typeof(MemorialWallShape), shape))
                     WallShape = shape;
                 else {
                     bool curved;
                     if (bool.TryParse(node.GetValue("curvedMemorial"), out curved))
-                        WallShape = curved ? MemorialWallShape.Concave : MemorialWallShape.Flat;
+                        WallShape = curved ? MemorialWallShape.Curved : MemorialWallShape.Flat;
                 }
             }
 

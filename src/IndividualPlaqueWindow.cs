@@ -167,7 +167,7 @@ internal sealed class IndividualPlaqueWindow {
         // Pure drawing runs only on Repaint. The inscription and buttons run on every event
         // because they handle input.
         if(Event.current.type==EventType.Repaint){
-            if(artwork!=null)GUI.DrawTexture(content,artwork,ScaleMode.StretchToFit,true);
+            if(artwork!=null)GUI.DrawTexture(content,artwork,ScaleMode.StretchToFill,true);
             else Fill(content,alternate?new Color(.22f,.24f,.27f):new Color(.25f,.16f,.09f));
             if(portrait!=null)GUI.DrawTexture(image,portrait,ScaleMode.ScaleToFit,true);
             else FitLabel(image,"Portrait unavailable",ink,Mathf.Max(10,Mathf.RoundToInt(content.width*.018f)));

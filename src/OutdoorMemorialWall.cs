@@ -42,13 +42,13 @@ internal sealed class OutdoorMemorialWall : IDisposable {
     private float Turn {
         get {
             float depth = 1.8632812f;
-            // Straight and unknown shapes give depth 0, so no turn. For Curved (0.5):
+            // Flat and unknown shapes give depth 0, so no turn. For Curved (0.5):
             // 2·atan(0.5·4.8632812/9) ≈ 30.2°, which makes MaxSections floor(360/30.2) − 1 = 10.
             return 2 * Mathf.Atan(CurveDepth(shape) * (3f + depth) / 9f) * Mathf.Rad2Deg;
         }
     }
     private int MaxSections {
-       get { return shape == MemorialWallShape.Straight ? int.MaxValue :
+       get { return shape == MemorialWallShape.Flat ? int.MaxValue :
            Mathf.Max(1, Mathf.FloorToInt(360 / Mathf.Abs(Turn)) - 1); }
     }
     private void AddSection() {
