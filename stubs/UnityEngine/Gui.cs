@@ -97,7 +97,7 @@ namespace UnityEngine
         public static Color color = Color.white;
         public static bool enabled = true;
 
-        internal sealed class Input { internal string Caption, Text; internal int Number; internal float Value; internal EventType Type; internal bool Done; }
+        internal sealed class Input { internal string Caption; internal int Number; internal EventType Type; internal bool Done; }
         internal static Input pending;
         internal static readonly List<string> record = new List<string>();
         private static int control, depth;

@@ -1,0 +1,19 @@
+// placeholder for missing model art: empty transforms, one a line
+Plaque_01_01
+Plaque_01_02
+Plaque_01_03
+Plaque_01_04
+Plaque_01_05
+Plaque_01_06
+Plaque_02_01
+Plaque_02_02
+Plaque_02_03
+Plaque_02_04
+Plaque_02_05
+Plaque_02_06
+Plaque_03_01
+Plaque_03_02
+Plaque_03_03
+Plaque_03_04
+Plaque_03_05
+Plaque_03_06
