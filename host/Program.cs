@@ -84,12 +84,14 @@ static class Program
         switch (command)
         {
             case "new":
+                HighLogic.LoadScene(GameScenes.LOADING);
                 HighLogic.CurrentGame = new Game { Title = a[1] };
                 HighLogic.SaveFolder = a[1];
                 Planetarium.SetUniversalTime(0);
                 LoadScene(GameScenes.SPACECENTER);
                 break;
             case "load":
+                HighLogic.LoadScene(GameScenes.LOADING);
                 Game game = GamePersistence.LoadGame(a[1]) ?? throw new ArgumentException("No save " + a[1]);
                 HighLogic.CurrentGame = game; HighLogic.SaveFolder = a[1];
                 LoadScene(GameScenes.SPACECENTER);
@@ -102,9 +104,8 @@ static class Program
                 SetOption(a[1], a[2]);
                 break;
             case "crew":
-                var crew = new ProtoCrewMember(ProtoCrewMember.KerbalType.Crew, a[1]) { trait = a.Length > 2 ? a[2] : "Pilot" };
+                var crew = new ProtoCrewMember(ProtoCrewMember.KerbalType.Crew, a[1], a.Length > 3 ? Enum.Parse<ProtoCrewMember.RosterStatus>(a[3], true) : ProtoCrewMember.RosterStatus.Available) { trait = a.Length > 2 ? a[2] : "Pilot" };
                 HighLogic.CurrentGame.CrewRoster.AddCrewMember(crew);
-                if (a.Length > 3) crew.rosterStatus = Enum.Parse<ProtoCrewMember.RosterStatus>(a[3], true);
                 Console.WriteLine("crew " + crew.name + " (" + crew.trait + ", " + crew.rosterStatus + ")");
                 break;
             case "scene":
@@ -271,6 +272,7 @@ static class Program
     static void PrintScreen()
     {
         Console.WriteLine("--- screen: " + HighLogic.LoadedScene + ", " + KSPUtil.PrintDateCompact(Planetarium.GetUniversalTime(), true) + " ---");
+        if (ToolbarControl.RegisteredMods.Count > 0) Console.WriteLine("toolbar mods registered: " + string.Join(", ", ToolbarControl.RegisteredMods));
         foreach (ToolbarControl button in ToolbarControl.Buttons)
             Console.WriteLine("toolbar button " + button.ToolTip + " [" + (button.Enabled ? "on" : "off") + "]" + (button.Icon != null ? " icon " + button.Icon.width + "x" + button.Icon.height : ""));
         foreach (ScreenMessages.Message m in ScreenMessages.Showing()) Console.WriteLine("message " + m.text);
@@ -285,9 +287,15 @@ static class Program
     {
         foreach (GameObject go in EngineHost.SceneObjects.Where(o => o.name.StartsWith(prefix, StringComparison.Ordinal) && o.activeInHierarchy))
         {
-            string text = string.Join(" ", go.GetComponentsInChildren<TextMesh>().Select(t => "\"" + t.text.Replace("\n", " ") + "\""));
-            Console.WriteLine("object " + go.name + " at " + go.transform.position + " children " + go.transform.childCount + (text.Length > 0 ? " text " + text : ""));
+            Renderer[] renderers = go.GetComponentsInChildren<Renderer>();
+            Bounds size = renderers.Length == 0 ? new Bounds() : renderers[0].bounds;
+            foreach (Renderer r in renderers) size.Encapsulate(r.bounds);
+            Console.WriteLine("object " + go.name + " at " + go.transform.position + " size " + size.size + " children " + go.transform.childCount);
         }
+        // The signs' artwork is blank placeholder art, so the line each sign last painted is read out.
+        foreach (MonoBehaviour sign in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            if (sign.GetType().GetField("lastLine", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(sign) is string line)
+                Console.WriteLine(sign.GetType().Name + " shows \"" + line + "\"");
     }
 
     static void PrintPart()
@@ -302,7 +310,7 @@ static class Program
             foreach (BaseEvent e in module.Events.Where(e => editor ? e.guiActiveEditor : e.guiActive))
                 Console.WriteLine("  [" + e.guiName + "] (partevent " + e.name + ")");
         }
-        int plaques = shownPart.GetComponentsInChildren<Transform>().Count(t => t.name == "KerbalMemorialRuntimePlaque");
-        Console.WriteLine("  plaques shown: " + plaques);
+        Transform[] plaques = shownPart.GetComponentsInChildren<Transform>().Where(t => t.name == "KerbalMemorialRuntimePlaque").ToArray();
+        Console.WriteLine("  plaques shown: " + plaques.Length + (plaques.Length > 0 ? " (" + plaques[0].GetComponentInChildren<MeshRenderer>().sharedMaterial.name + ")" : ""));
     }
 }

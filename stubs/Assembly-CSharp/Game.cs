@@ -60,7 +60,7 @@ public static class AssemblyLoader
     }
     public static void Add(Assembly assembly, string url, string path) =>
         loadedAssemblies.Add(new LoadedAssembly { assembly = assembly, name = assembly.GetName().Name, url = url, path = path });
-    internal static IEnumerable<Type> Types() => loadedAssemblies.SelectMany(a => { try { return a.assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } });
+    internal static IEnumerable<Type> Types() => loadedAssemblies.Select(a => a.assembly).Distinct().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } });
     public static Type FindType(string name) => Types().FirstOrDefault(t => t.Name == name || t.FullName == name);
 }
 
@@ -214,6 +214,8 @@ public class ProtoCrewMember
     public FlightLog careerLog = new FlightLog(), flightLog = new FlightLog();
     public Kerbal KerbalRef;
     public ProtoCrewMember(KerbalType type, string name) { this.type = type; this.name = name; }
+    /// <summary>A crew member whose status is already set, as one read from a save.</summary>
+    public ProtoCrewMember(KerbalType type, string name, RosterStatus status) : this(type, name) { this.status = status; }
     /// <summary>A change fires onKerbalStatusChange before and onKerbalStatusChanged after, as in the game.</summary>
     public RosterStatus rosterStatus
     {
