@@ -34,6 +34,8 @@ namespace KerbalMemorial
 
                 // Strip a list marker and unwrap common emphasis.
                 line = listMarker.Replace(line, "", 1).Trim();
+                if (divider.IsMatch(line))
+                    continue;
                 // Longer markers come first, so "***x***" loses all three stars rather than one.
                 // Only one layer is removed. The length test keeps at least one character inside,
                 // so "**" is not unwrapped by "*".
