@@ -14,7 +14,7 @@ using UnityEngine;
 static class Program
 {
     const float FrameSeconds = .1f;
-    static string root = Directory.GetCurrentDirectory();
+    static string root = RepoRoot();
     static bool booted;
     static readonly List<Assembly> optional = new List<Assembly>();
     static Part shownPart;
@@ -37,6 +37,14 @@ static class Program
             catch (Exception e) { failures++; Console.WriteLine("error: " + e.Message); }
         }
         return failures == 0 ? 0 : 1;
+    }
+
+    /// <summary>The repository that holds this build of the host, else the current folder.</summary>
+    static string RepoRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "KerbalMemorial.sln"))) return dir.FullName;
+        return Directory.GetCurrentDirectory();
     }
 
     static void Boot()

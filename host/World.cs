@@ -197,6 +197,13 @@ static class Flight
         kerbal.kerbalCam = new GameObject("kerbalCam " + crew.name).AddComponent<UnityEngine.Camera>();
         kerbal.kerbalCam.targetTexture = target;
         crew.KerbalRef = kerbal;
+        // The flight UI's portrait gallery shows the same camera image.
+        var gallery = KSP.UI.Screens.Flight.KerbalPortraitGallery.Instance;
+        if (gallery == null) gallery = new GameObject("KerbalPortraitGallery").AddComponent<KSP.UI.Screens.Flight.KerbalPortraitGallery>();
+        gallery.Portraits.RemoveAll(p => p.crewPcm == crew);
+        var portrait = new GameObject("portrait " + crew.name).AddComponent<UnityEngine.UI.RawImage>();
+        portrait.texture = target;
+        gallery.Portraits.Add(new KSP.UI.Screens.Flight.KerbalPortrait { crewPcm = crew, crewMember = kerbal, portrait = portrait });
         Console.WriteLine(crew.name + " camera shows " + image.width + "x" + image.height);
     }
     public static void Accident(string[] a)
