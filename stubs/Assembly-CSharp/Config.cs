@@ -28,14 +28,10 @@ public class ConfigNode
     }
     public string GetValue(string name) => values.FirstOrDefault(v => v.name == name)?.value;
     public string[] GetValues(string name) => values.Where(v => v.name == name).Select(v => v.value).ToArray();
-    public bool HasValue(string name) => values.Any(v => v.name == name);
-    public void RemoveValues(string name) => values.RemoveAll(v => v.name == name);
     public ConfigNode AddNode(string name) { var node = new ConfigNode(name); nodes.Add(node); return node; }
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
     public ConfigNode GetNode(string name) => nodes.FirstOrDefault(n => n.name == name);
     public ConfigNode[] GetNodes(string name) => nodes.Where(n => n.name == name).ToArray();
-    public ConfigNode[] GetNodes() => nodes.ToArray();
-    public bool HasNode(string name) => nodes.Any(n => n.name == name);
     public void RemoveNodes(string name) => nodes.RemoveAll(n => n.name == name);
 
     /// <summary>Writes the node's values and children, not its own name, as the game's files hold them.</summary>
@@ -107,7 +103,6 @@ public class ConfigNode
             text.Append(indent).Append("}\n");
         }
     }
-    public ConfigNode CreateCopy() => Parse(ToString()).nodes[0];
 }
 
 public class GameDatabase

@@ -259,7 +259,6 @@ public class KerbalRoster
     private readonly List<ProtoCrewMember> all = new List<ProtoCrewMember>();
     public IEnumerable<ProtoCrewMember> Crew => all.Where(c => c.type == ProtoCrewMember.KerbalType.Crew).ToArray();
     public IEnumerable<ProtoCrewMember> Tourist => all.Where(c => c.type == ProtoCrewMember.KerbalType.Tourist).ToArray();
-    public IEnumerable<ProtoCrewMember> Unowned => all.Where(c => c.type == ProtoCrewMember.KerbalType.Unowned).ToArray();
     public int Count => all.Count;
     public ProtoCrewMember this[string name] => all.FirstOrDefault(c => c.name == name);
     public void AddCrewMember(ProtoCrewMember crew) => all.Add(crew);

@@ -34,7 +34,6 @@ namespace UnityEngine
             target.destroyPending = true;
             EngineHost.pendingDestroys.Add(target);
         }
-        public static void DestroyImmediate(Object target) { if ((object)target != null) EngineHost.DestroyNow(target); }
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -66,7 +65,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -116,7 +114,7 @@ namespace UnityEngine
         /// <summary>Copies the hierarchy with its components' public and private fields.</summary>
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name) { layer = layer, active = active, tag = tag };
+            var copy = new GameObject(name) { layer = layer, active = active };
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
@@ -141,7 +139,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get { return gameObject == null ? base.name : gameObject.name; } set { if (gameObject == null) base.name = value; else gameObject.name = value; } }
-        public string tag => gameObject.tag;
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
@@ -210,7 +207,6 @@ namespace UnityEngine
             Vector3 local = localRotation * Vector3.Scale(localScale, v);
             return parentTransform == null ? local : parentTransform.TransformVector(local);
         }
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 inParent = parentTransform == null ? p : parentTransform.InverseTransformPoint(p);
@@ -242,9 +238,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; internal set; }
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
-        /// <summary>Game time scale; 0 stops Time.time, as a pause does.</summary>
-        public static float timeScale = 1;
     }
 
     public static class Screen
@@ -313,8 +306,7 @@ namespace UnityEngine
         {
             Time.deltaTime = seconds;
             Time.realtimeSinceStartup += seconds;
-            Time.time += seconds * Time.timeScale;
-            Time.frameCount++;
+            Time.time += seconds;
             foreach (MonoBehaviour b in Behaviours())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in Behaviours()) if (b.started && b.isActiveAndEnabled) Send(b, "Update");

@@ -198,7 +198,6 @@ namespace UnityEngine
         public Vector2[] uv { get { return (Vector2[])uvs.Clone(); } set { uvs = (Vector2[])value.Clone(); } }
         public Color[] colors { get { return (Color[])vertexColors.Clone(); } set { vertexColors = (Color[])value.Clone(); } }
         public int[] triangles { get { return submeshes.SelectMany(s => s).ToArray(); } set { submeshes = new List<int[]> { Check(value) }; } }
-        public int vertexCount => verts.Length;
         public int subMeshCount
         {
             get { return submeshes.Count; }
@@ -210,7 +209,6 @@ namespace UnityEngine
             if (array.Length % 3 != 0 || array.Any(i => i < 0 || i >= verts.Length)) throw new UnityException("Mesh.triangles: invalid indices");
             return array;
         }
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
         public void SetTriangles(List<int> indices, int submesh) => SetTriangles(indices.ToArray(), submesh);
         public void SetTriangles(int[] indices, int submesh)
         {

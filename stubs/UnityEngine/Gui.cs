@@ -78,8 +78,7 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public GUIStyle label = new GUIStyle(), button = new GUIStyle { alignment = TextAnchor.MiddleCenter }, box = new GUIStyle(),
-            window = new GUIStyle(), textField = new GUIStyle(), textArea = new GUIStyle { wordWrap = true }, toggle = new GUIStyle();
+        public GUIStyle label = new GUIStyle(), button = new GUIStyle { alignment = TextAnchor.MiddleCenter }, toggle = new GUIStyle();
     }
 
     public sealed class GUILayoutOption
