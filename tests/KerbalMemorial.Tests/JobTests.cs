@@ -90,11 +90,12 @@ namespace KerbalMemorial.Tests
         public void RecordsCyclesAndMissionStartsComeBackFromTheSave()
         {
             string root = Host.NewRoot();
-            Host.Run("new s\n" + QuietFlight + "crew Jeb\ncrew Val\nscene flight\nvessel X PRELAUNCH Jeb,Val\nlaunch\nwarp 50\nkill Jeb\nsave\n", root);
+            Host.Run("new s\n" + QuietFlight + "crew Jeb\ncrew Val\nscene flight\nvessel X PRELAUNCH Jeb,Val\nlaunch\nwarp 50\nkill Jeb\neva Val\nsave\n", root);
             string save = File.ReadAllText(Path.Combine(root, "saves", "s", "persistent.sfs"));
             Assert.Contains("CASUALTY", save);
             Assert.Contains("INSCRIPTION_CYCLE", save);
             Assert.Contains("CREW_MISSION", save);
+            Assert.Contains("EVA_DEPARTURE", save);
             string screen = Host.LastScreen(Host.Run("load s\nscene flight\ntoolbar\npress Kerbal Memorial\nscreen\n", root));
             Assert.Contains("toggle [x] \"Jeb — Dead", screen);
             Assert.Contains("Mission duration at death: 0d 00h 00m 50s", screen);
