@@ -24,6 +24,11 @@ static class Program
         string script = null;
         for (int i = 0; i < args.Length; i++)
             if (args[i] == "--root" && i + 1 < args.Length) root = Path.GetFullPath(args[++i]);
+            else if (args[i] == "--screen" && i + 1 < args.Length)
+            {
+                string[] size = args[++i].Split('x');
+                Screen.width = int.Parse(size[0]); Screen.height = int.Parse(size[1]);
+            }
             else script = args[i];
         EngineHost.LogSink = (level, text) => Console.WriteLine("log [" + level + "] " + text);
         TextReader input = script == null ? Console.In : new StreamReader(script);
