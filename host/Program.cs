@@ -78,8 +78,7 @@ static class Program
     }
 
     static ProtoCrewMember Crew(string name) => HighLogic.CurrentGame?.CrewRoster[name] ?? throw new ArgumentException("No crew member " + name);
-    static Vessel Active => FlightGlobals.ActiveVessel ?? throw new InvalidOperationException("No active vessel");
-    static Part CrewPart(ProtoCrewMember crew) => FlightGlobals.Vessels.Where(v => v != null).SelectMany(v => v.parts).FirstOrDefault(p => p.protoModuleCrew.Contains(crew));
+    static Vessel Active => Flight.Active;
     static double Number(string[] a, int i, double fallback) => a.Length > i ? double.Parse(a[i], CultureInfo.InvariantCulture) : fallback;
     static string Rest(string[] a, int from) => string.Join(" ", a.Skip(from));
 
@@ -148,7 +147,7 @@ static class Program
             case "accident": Flight.Accident(a); break;
             case "kill":
                 ProtoCrewMember victim = Crew(a[1]);
-                Part where = CrewPart(victim);
+                Part where = Flight.FindCrewPart(victim);
                 GameEvents.onCrewKilled.Fire(new EventReport(FlightEvents.CREW_KILLED, where, victim.name, null, 0, Rest(a, 2)));
                 victim.careerLog.AddEntry("Die", Active.mainBody?.bodyName);
                 victim.rosterStatus = ProtoCrewMember.RosterStatus.Dead;

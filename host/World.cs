@@ -103,9 +103,10 @@ static class Scenery
 
 static class Flight
 {
-    static Vessel Active => FlightGlobals.ActiveVessel ?? throw new InvalidOperationException("No active vessel");
-    static Part CrewPart(ProtoCrewMember crew) => FlightGlobals.Vessels.Where(v => v != null).SelectMany(v => v.parts).FirstOrDefault(p => p.protoModuleCrew.Contains(crew))
-        ?? throw new InvalidOperationException(crew.name + " is in no part");
+    internal static Vessel Active => FlightGlobals.ActiveVessel ?? throw new InvalidOperationException("No active vessel");
+    /// <summary>The part that holds the crew member, or null.</summary>
+    internal static Part FindCrewPart(ProtoCrewMember crew) => FlightGlobals.Vessels.Where(v => v != null).SelectMany(v => v.parts).FirstOrDefault(p => p.protoModuleCrew.Contains(crew));
+    static Part CrewPart(ProtoCrewMember crew) => FindCrewPart(crew) ?? throw new InvalidOperationException(crew.name + " is in no part");
 
     static Part AddPart(Vessel vessel, string name, string title)
     {
