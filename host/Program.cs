@@ -263,7 +263,7 @@ static class Program
 
     static void SetOption(string field, string value)
     {
-        foreach (Type type in AssemblyLoader.loadedAssemblies.SelectMany(l => l.assembly.GetTypes()).Where(t => typeof(GameParameters.CustomParameterNode).IsAssignableFrom(t) && !t.IsAbstract))
+        foreach (Type type in AssemblyLoader.Types().Where(t => typeof(GameParameters.CustomParameterNode).IsAssignableFrom(t) && !t.IsAbstract))
         {
             FieldInfo f = type.GetField(field);
             if (f == null) continue;

@@ -60,7 +60,7 @@ public static class AssemblyLoader
     }
     public static void Add(Assembly assembly, string url, string path) =>
         loadedAssemblies.Add(new LoadedAssembly { assembly = assembly, name = assembly.GetName().Name, url = url, path = path });
-    internal static IEnumerable<Type> Types() => loadedAssemblies.Select(a => a.assembly).Distinct().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } });
+    public static IEnumerable<Type> Types() => loadedAssemblies.Select(a => a.assembly).Distinct().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } });
     public static Type FindType(string name) => Types().FirstOrDefault(t => t.Name == name || t.FullName == name);
 }
 
