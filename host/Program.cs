@@ -62,7 +62,7 @@ static class Program
             AssemblyLoader.Add(assembly, assembly.GetName().Name + "/Plugins", assembly.Location);
         HighLogic.StartUp();
         HighLogic.LoadScene(GameScenes.MAINMENU);
-        Frames(1);
+        Frames(2);
     }
 
     static void Frames(int count)
@@ -102,13 +102,7 @@ static class Program
                 Planetarium.SetUniversalTime(0);
                 LoadScene(GameScenes.SPACECENTER);
                 break;
-            case "load":
-                HighLogic.LoadScene(GameScenes.LOADING);
-                Game game = GamePersistence.LoadGame(a[1]) ?? throw new ArgumentException("No save " + a[1]);
-                HighLogic.CurrentGame = game; HighLogic.SaveFolder = a[1];
-                LoadScene(GameScenes.SPACECENTER);
-                Console.WriteLine("loaded " + a[1] + ": " + game.CrewRoster.Count + " crew, " + KSPUtil.PrintDateCompact(Planetarium.GetUniversalTime(), true));
-                break;
+            case "load": LoadGame(a[1]); break;
             case "save":
                 Console.WriteLine("saved " + GamePersistence.SaveGame(HighLogic.CurrentGame, HighLogic.SaveFolder));
                 break;
@@ -116,9 +110,9 @@ static class Program
                 SetOption(a[1], a[2]);
                 break;
             case "crew":
-                var crew = new ProtoCrewMember(ProtoCrewMember.KerbalType.Crew, a[1], a.Length > 3 ? Enum.Parse<ProtoCrewMember.RosterStatus>(a[3], true) : ProtoCrewMember.RosterStatus.Available) { trait = a.Length > 2 ? a[2] : "Pilot" };
+                var crew = new ProtoCrewMember(a.Length > 2 && a[2] == "Tourist" ? ProtoCrewMember.KerbalType.Tourist : ProtoCrewMember.KerbalType.Crew, a[1], a.Length > 3 ? Enum.Parse<ProtoCrewMember.RosterStatus>(a[3], true) : ProtoCrewMember.RosterStatus.Available) { trait = a.Length > 2 ? a[2] : "Pilot" };
                 HighLogic.CurrentGame.CrewRoster.AddCrewMember(crew);
-                Console.WriteLine("crew " + crew.name + " (" + crew.trait + ", " + crew.rosterStatus + ")");
+                Console.WriteLine(crew.type + " " + crew.name + " (" + crew.trait + ", " + crew.rosterStatus + ")");
                 break;
             case "scene":
                 LoadScene(SceneOf(a[1]), a.Length > 2 ? a[2] : "VAB");
@@ -130,7 +124,7 @@ static class Program
                 Flight.Spawn(a[1], Enum.Parse<Vessel.Situations>(a[2], true), a.Length > 3 && a[3] != "-" ? a[3].Split(',').Select(Crew).ToArray() : new ProtoCrewMember[0], Number(a, 4, 0));
                 break;
             case "situation":
-                Active.situation = Enum.Parse<Vessel.Situations>(a[1], true);
+                Flight.Situation(Enum.Parse<Vessel.Situations>(a[1], true));
                 if (a.Length > 2) Active.transform.position = Scenery.Surface(Number(a, 2, 0));
                 Active.UpdatePosition();
                 Console.WriteLine(Active.vesselName + " is " + Active.situation + " at " + Active.altitude.ToString("F0", CultureInfo.InvariantCulture) + " m");
@@ -149,7 +143,7 @@ static class Program
                 ProtoCrewMember victim = Crew(a[1]);
                 Part where = Flight.FindCrewPart(victim);
                 GameEvents.onCrewKilled.Fire(new EventReport(FlightEvents.CREW_KILLED, where, victim.name, null, 0, Rest(a, 2)));
-                victim.careerLog.AddEntry("Die", Active.mainBody?.bodyName);
+                victim.careerLog.AddEntry("Die", (where?.vessel.mainBody ?? Scenery.Home)?.bodyName);
                 victim.rosterStatus = ProtoCrewMember.RosterStatus.Dead;
                 where?.protoModuleCrew.Remove(victim);
                 Console.WriteLine(victim.name + " was killed");
@@ -173,9 +167,9 @@ static class Program
                 Console.WriteLine("now " + KSPUtil.PrintDateCompact(Planetarium.GetUniversalTime(), true));
                 break;
             case "pause":
-                FlightDriver.Pause = true; GameEvents.onGamePause.Fire(); Frames(1); break;
+                FlightDriver.Pause = true; Time.timeScale = 0; GameEvents.onGamePause.Fire(); Frames(1); break;
             case "unpause":
-                FlightDriver.Pause = false; GameEvents.onGameUnpause.Fire(); Frames(1); break;
+                FlightDriver.Pause = false; Time.timeScale = 1; GameEvents.onGameUnpause.Fire(); Frames(1); break;
             case "toolbar":
                 ToolbarControl button = ToolbarControl.Buttons.FirstOrDefault() ?? throw new InvalidOperationException("No toolbar button");
                 button.Click(); Frames(1);
@@ -191,8 +185,17 @@ static class Program
             case "slide":
                 EngineHost.Slide(int.Parse(a[1].TrimStart('#')), float.Parse(a[2], CultureInfo.InvariantCulture)); Input();
                 break;
+            case "scroll":
+                EngineHost.Scroll(int.Parse(a[1].TrimStart('#')), float.Parse(a[2], CultureInfo.InvariantCulture)); Input();
+                break;
+            case "drag":
+                EngineHost.Drag(new Vector2((float)Number(a, 1, 0), (float)Number(a, 2, 0)), new Vector2((float)Number(a, 3, 0), (float)Number(a, 4, 0)));
+                Frames(1);
+                Console.WriteLine(EngineHost.LastInputFound ? "dragged" : "no window there");
+                Frames(1);
+                break;
             case "screen": PrintScreen(); break;
-            case "objects": PrintObjects(a.Length > 1 ? a[1] : "KerbalMemorial"); break;
+            case "objects": PrintObjects(a.Length > 1 ? Rest(a, 1) : "KerbalMemorial"); break;
             case "camera": Flight.Camera(Crew(a[1]), Path.GetFullPath(Rest(a, 2))); break;
             case "kerbal":
                 Kerbal avatar = Crew(a[1]).KerbalRef ?? throw new InvalidOperationException("No camera for " + a[1]);
@@ -204,7 +207,12 @@ static class Program
                 Frames(1);
                 break;
             case "krash":
-                KRASH.KRASHShelter.persistent.shelterSimulationActive = a[1] == "on";
+                // The simulator saves a revert point as it starts and reverts to it as it ends.
+                bool simulating = a[1] == "on";
+                if (simulating) GamePersistence.SaveGame(HighLogic.CurrentGame, HighLogic.SaveFolder, "KRASHRevert");
+                else LoadGame(HighLogic.SaveFolder, "KRASHRevert");
+                KRASH.KRASHShelter.persistent.shelterSimulationActive = simulating;
+                if (!simulating) File.Delete(GamePersistence.SavePath(HighLogic.SaveFolder, "KRASHRevert"));
                 Console.WriteLine("simulation " + a[1]);
                 break;
             case "firsts":
@@ -233,6 +241,15 @@ static class Program
                 break;
             default: throw new ArgumentException("Unknown command " + a[0]);
         }
+    }
+
+    static void LoadGame(string folder, string file = "persistent")
+    {
+        HighLogic.LoadScene(GameScenes.LOADING);
+        Game game = GamePersistence.LoadGame(folder, file) ?? throw new ArgumentException("No save " + folder);
+        HighLogic.CurrentGame = game; HighLogic.SaveFolder = folder;
+        LoadScene(GameScenes.SPACECENTER);
+        Console.WriteLine("loaded " + folder + (file == "persistent" ? "" : " from " + file) + ": " + game.CrewRoster.Count + " crew, " + KSPUtil.PrintDateCompact(Planetarium.GetUniversalTime(), true));
     }
 
     static GameScenes SceneOf(string name)
@@ -288,7 +305,6 @@ static class Program
         foreach (ToolbarControl button in ToolbarControl.Buttons)
             Console.WriteLine("toolbar button " + button.ToolTip + " [" + (button.Enabled ? "on" : "off") + "]" + (button.Icon != null ? " icon " + button.Icon.width + "x" + button.Icon.height : ""));
         foreach (ScreenMessages.Message m in ScreenMessages.Showing()) Console.WriteLine("message " + m.text);
-        foreach (PopupDialog p in PopupDialog.Open) Console.WriteLine("popup " + p.title + ": " + p.message.Replace("\n", " / "));
         foreach (FlightResultsDialog d in UnityEngine.Object.FindObjectsOfType<FlightResultsDialog>())
             Console.WriteLine("flight results " + (d.Showing ? "shown" : "held back"));
         foreach (string line in EngineHost.Screen) Console.WriteLine(line);

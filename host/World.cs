@@ -1,6 +1,7 @@
 // The host's game world: the home body, the space centre's buildings and ground, the hangar
 // flag and floor, and the vessel, crew and accident actions that the game and player take.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -138,12 +139,26 @@ static class Flight
         FlightGlobals.SetActiveVessel(vessel);
         Console.WriteLine("vessel " + name + " " + situation + " with " + (crew.Length == 0 ? "no crew" : string.Join(", ", crew.Select(c => c.name))));
     }
+    static readonly Dictionary<Vessel.Situations, string> LogEntries = new Dictionary<Vessel.Situations, string>
+    {
+        [Vessel.Situations.FLYING] = "Flight", [Vessel.Situations.SUB_ORBITAL] = "Suborbit", [Vessel.Situations.ORBITING] = "Orbit",
+        [Vessel.Situations.LANDED] = "Land", [Vessel.Situations.SPLASHED] = "Splashdown", [Vessel.Situations.ESCAPING] = "Escape",
+    };
+    /// <summary>The active vessel's new situation, written into its crew's flight logs as the game does.</summary>
+    public static void Situation(Vessel.Situations situation)
+    {
+        Vessel v = Active;
+        if (v.situation == situation) return;
+        v.situation = situation;
+        if (LogEntries.TryGetValue(situation, out string entry))
+            foreach (ProtoCrewMember c in v.GetVesselCrew()) c.flightLog.AddEntry(entry, v.mainBody.bodyName);
+    }
     public static void Launch()
     {
         Vessel v = Active;
-        v.situation = Vessel.Situations.FLYING;
         v.launchTime = Planetarium.GetUniversalTime();
-        foreach (ProtoCrewMember c in v.GetVesselCrew()) { c.careerLog.AddFlight(); c.careerLog.AddEntry("Flight", v.mainBody.bodyName); }
+        foreach (ProtoCrewMember c in v.GetVesselCrew()) { c.flightLog.Flight = c.careerLog.Flight; c.careerLog.AddFlight(); c.flightLog.AddEntry("Launch", v.mainBody.bodyName); }
+        Situation(Vessel.Situations.FLYING);
         GameEvents.onLaunch.Fire(new EventReport(FlightEvents.LAUNCH, v.parts[0], v.vesselName));
         Console.WriteLine(v.vesselName + " launched");
     }
@@ -182,8 +197,15 @@ static class Flight
         Vessel v = Active;
         var proto = new ProtoVessel(v);
         GameEvents.onVesselRecovered.Fire(proto, false);
-        foreach (ProtoCrewMember c in proto.GetVesselCrew()) { c.careerLog.AddEntry("Recover", v.mainBody.bodyName); c.rosterStatus = ProtoCrewMember.RosterStatus.Available; }
+        // Recovery closes the flight: its log goes into the career log.
+        foreach (ProtoCrewMember c in proto.GetVesselCrew())
+        {
+            c.flightLog.AddEntry("Recover", v.mainBody.bodyName);
+            c.careerLog.Entries.AddRange(c.flightLog.Entries); c.flightLog.Entries.Clear();
+            c.rosterStatus = ProtoCrewMember.RosterStatus.Available;
+        }
         UnityEngine.Object.Destroy(v.gameObject);
+        EngineHost.FlushDestroys();
         Console.WriteLine(v.vesselName + " recovered");
     }
     public static void Camera(ProtoCrewMember crew, string png)
@@ -214,6 +236,7 @@ static class Flight
         string title = part.partInfo.title;
         double value = a.Length > 2 && double.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : double.NaN;
         string speed = double.IsNaN(value) ? "" : " at " + value.ToString("F1", CultureInfo.InvariantCulture) + " m/s";
+        if (speed != "" && a[1].ToLowerInvariant() is "crash" or "splashdown") v.srfSpeed = value;
         switch (a[1].ToLowerInvariant())
         {
             case "crash": GameEvents.onCrash.Fire(new EventReport(FlightEvents.CRASH, part, title, "the surface", 0, title + " crashed" + speed)); break;

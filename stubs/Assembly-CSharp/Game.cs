@@ -278,11 +278,11 @@ public class Game
     }
 }
 
-/// <summary>Writes and reads saves/&lt;folder&gt;/persistent.sfs under the game root.</summary>
+/// <summary>Writes and reads saves/&lt;folder&gt;/&lt;file&gt;.sfs under the game root, persistent.sfs unless named.</summary>
 public static class GamePersistence
 {
-    public static string SavePath(string folder) => Path.Combine(KSPUtil.ApplicationRootPath, "saves", folder, "persistent.sfs");
-    public static string SaveGame(Game game, string folder)
+    public static string SavePath(string folder, string file = "persistent") => Path.Combine(KSPUtil.ApplicationRootPath, "saves", folder, file + ".sfs");
+    public static string SaveGame(Game game, string folder, string file = "persistent")
     {
         HighLogic.StoreScenarios();
         var root = new ConfigNode();
@@ -293,13 +293,13 @@ public static class GamePersistence
         ConfigNode roster = node.AddNode("ROSTER");
         foreach (ProtoCrewMember crew in game.CrewRoster.All) crew.Save(roster.AddNode("KERBAL"));
         foreach (ConfigNode scenario in game.scenarios.Values) node.AddNode(scenario);
-        Directory.CreateDirectory(Path.GetDirectoryName(SavePath(folder)));
-        root.Save(SavePath(folder));
-        return SavePath(folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(SavePath(folder, file)));
+        root.Save(SavePath(folder, file));
+        return SavePath(folder, file);
     }
-    public static Game LoadGame(string folder)
+    public static Game LoadGame(string folder, string file = "persistent")
     {
-        ConfigNode node = ConfigNode.Load(SavePath(folder))?.GetNode("GAME");
+        ConfigNode node = ConfigNode.Load(SavePath(folder, file))?.GetNode("GAME");
         if (node == null) return null;
         var game = new Game { Title = node.GetValue("Title") };
         game.Parameters.saved = node.GetNode("PARAMETERS") ?? new ConfigNode("PARAMETERS");
@@ -355,15 +355,23 @@ public static class ScreenMessages
     public static IEnumerable<Message> Showing() { Active.RemoveAll(m => m.until < Time.realtimeSinceStartup); return Active.ToArray(); }
 }
 
-public class PopupDialog
+/// <summary>A window with the message and one button that closes it; it goes with the scene unless it persists.</summary>
+public class PopupDialog : MonoBehaviour
 {
     public string title, message, button;
-    public static readonly List<PopupDialog> Open = new List<PopupDialog>();
+    private Rect rect;
     public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, string dialogName, string title, string message,
         string buttonMessage, bool persistAcrossScenes, UISkinDef skin, bool isModal = true, string titleExtra = "")
     {
-        var dialog = new PopupDialog { title = title, message = message, button = buttonMessage };
-        Open.Add(dialog);
+        var dialog = new GameObject(dialogName).AddComponent<PopupDialog>();
+        dialog.title = title; dialog.message = message; dialog.button = buttonMessage;
+        dialog.rect = new Rect(anchorMin.x * Screen.width - 200, anchorMin.y * Screen.height - 100, 400, 200);
+        if (persistAcrossScenes) DontDestroyOnLoad(dialog);
         return dialog;
     }
+    private void OnGUI() => GUILayout.Window(GetInstanceID(), rect, id =>
+    {
+        GUILayout.Label(message);
+        if (GUILayout.Button(button)) Destroy(gameObject);
+    }, title);
 }

@@ -238,6 +238,8 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; internal set; }
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
+        /// <summary>Game time's speed; 0 stops it, as the game does while paused.</summary>
+        public static float timeScale { get; set; } = 1;
     }
 
     public static class Screen
@@ -306,7 +308,7 @@ namespace UnityEngine
         {
             Time.deltaTime = seconds;
             Time.realtimeSinceStartup += seconds;
-            Time.time += seconds;
+            Time.time += seconds * Time.timeScale;
             foreach (MonoBehaviour b in Behaviours())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in Behaviours()) if (b.started && b.isActiveAndEnabled) Send(b, "Update");

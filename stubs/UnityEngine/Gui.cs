@@ -1,7 +1,8 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, styles, skins, events). Windows call
 // their functions at once; every control is numbered in draw order and what the Repaint pass
 // draws is recorded as text, which is what the host prints as the screen. Input queued by the
-// host is delivered in one event pass of the next frame.
+// host is delivered in one event pass of the next frame; a mouse drag, in one pass an event,
+// reaches the window under the point.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -98,8 +99,12 @@ namespace UnityEngine
 
         internal sealed class Input { internal string Caption; internal int Number; internal EventType Type; internal bool Done; }
         internal static Input pending;
+        internal static readonly Queue<Event> mouse = new Queue<Event>();
         internal static readonly List<string> record = new List<string>();
-        private static int control, depth;
+        private static readonly List<(int id, Rect rect)> windows = new List<(int, Rect)>();
+        private static int control, depth, window;
+        /// <summary>The window under the mouse-down, and the window that DragWindow is moving.</summary>
+        private static int? target, dragged;
 
         internal static void RunPasses(Action onGui)
         {
@@ -110,6 +115,17 @@ namespace UnityEngine
                 EngineHost.LastInputFound = pending.Done;
                 pending = null;
             }
+            while (mouse.Count > 0)
+            {
+                Event e = mouse.Dequeue();
+                if (e.type == EventType.MouseDown)
+                {
+                    target = windows.Where(w => w.rect.Contains(e.mousePosition)).Select(w => (int?)w.id).LastOrDefault();
+                    EngineHost.LastInputFound = target != null;
+                }
+                Pass(e, onGui);
+                if (e.rawType == EventType.MouseUp) target = dragged = null;
+            }
             record.Clear();
             Pass(new Event(EventType.Repaint), onGui);
             EngineHost.screen = record.ToList();
@@ -117,6 +133,7 @@ namespace UnityEngine
         private static void Pass(Event e, Action onGui)
         {
             Event.current = e; control = 0; depth = 0; color = Color.white; enabled = true;
+            windows.Clear();
             onGui();
         }
         private static bool Repainting => Event.current.rawType == EventType.Repaint;
@@ -134,11 +151,25 @@ namespace UnityEngine
             return true;
         }
         internal static string State => enabled ? "" : " (disabled)";
+        /// <summary>
+        /// Mouse events reach the window under the mouse-down with window-local positions; other
+        /// windows see them as Ignore, with their raw type kept.
+        /// </summary>
         internal static Rect DrawWindow(int id, Rect rect, WindowFunction function, string title)
         {
-            Record("== " + title + (color.a < .995f ? " (opacity " + color.a.ToString("F2", CultureInfo.InvariantCulture) + ")" : ""));
-            depth++;
-            try { function(id); } finally { depth--; }
+            windows.Add((id, rect));
+            Record("== " + title + string.Format(CultureInfo.InvariantCulture, " at {0:0},{1:0} size {2:0}x{3:0}", rect.x, rect.y, rect.width, rect.height) +
+                (color.a < .995f ? " (opacity " + color.a.ToString("F2", CultureInfo.InvariantCulture) + ")" : ""));
+            Event e = Event.current;
+            EventType type = e.type;
+            Vector2 point = e.mousePosition;
+            bool pointer = e.rawType == EventType.MouseDown || e.rawType == EventType.MouseDrag || e.rawType == EventType.MouseUp;
+            if (pointer && id == target) e.mousePosition = point - new Vector2(rect.x, rect.y);
+            else if (pointer) e.type = EventType.Ignore;
+            depth++; window = id;
+            try { function(id); }
+            finally { depth--; e.mousePosition = point; if (pointer && id != target) e.type = type; }
+            if (e.rawType == EventType.MouseDrag && id == dragged) { rect.x += e.delta.x; rect.y += e.delta.y; }
             return rect;
         }
         public static Rect Window(int id, Rect clientRect, WindowFunction function, string text) => DrawWindow(id, clientRect, function, text);
@@ -160,9 +191,19 @@ namespace UnityEngine
             if (image == null || image == Texture2D.whiteTexture) return;
             Record("image " + (string.IsNullOrEmpty(image.name) ? "" : Quote(image.name) + " ") + image.width + "x" + image.height);
         }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) =>
+            ScrollView(scrollPosition, Mathf.Max(0, viewRect.height - position.height));
+        /// <summary>Numbered like a control; the host sets its vertical position, kept within the content.</summary>
+        internal static Vector2 ScrollView(Vector2 scroll, float max)
+        {
+            int n = Next();
+            Record("[" + n + "] scroll view at " + scroll.y.ToString("0", CultureInfo.InvariantCulture) + (float.IsInfinity(max) ? "" : " of " + max.ToString("0", CultureInfo.InvariantCulture)));
+            if (Hit(n, null, EventType.ScrollWheel)) scroll.y = Mathf.Clamp(EngineHost.ScrollValue, 0, max);
+            return scroll;
+        }
         public static void EndScrollView() { }
-        public static void DragWindow() { }
+        /// <summary>A mouse-down in the window that no control used starts moving the window.</summary>
+        public static void DragWindow() { if (Event.current.type == EventType.MouseDown) { dragged = window; Event.current.Use(); } }
         public static void BringWindowToFront(int windowID) { }
         public static void FocusControl(string name) { }
     }
@@ -219,7 +260,7 @@ namespace UnityEngine
                 leftValue.ToString(CultureInfo.InvariantCulture) + " to " + rightValue.ToString(CultureInfo.InvariantCulture) + ")" + GUI.State);
             return GUI.Hit(n, null, EventType.MouseDrag) ? Mathf.Clamp(EngineHost.SliderValue, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue)) : value;
         }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => GUI.ScrollView(scrollPosition, float.PositiveInfinity);
         public static void EndScrollView() { }
         public static void FlexibleSpace() { }
         public static void Space(float pixels) { }
@@ -244,7 +285,7 @@ namespace UnityEngine
     {
         internal static List<string> screen = new List<string>();
         internal static string TypedText;
-        internal static float SliderValue;
+        internal static float SliderValue, ScrollValue;
         /// <summary>What the last Repaint pass drew, one line a control.</summary>
         public static IReadOnlyList<string> Screen => screen;
         /// <summary>Whether the last input found its control.</summary>
@@ -253,5 +294,13 @@ namespace UnityEngine
         public static void PressNumber(int number) => GUI.pending = new GUI.Input { Number = number, Type = EventType.MouseUp };
         public static void TypeInto(int number, string text) { TypedText = text; GUI.pending = new GUI.Input { Number = number, Type = EventType.KeyDown }; }
         public static void Slide(int number, float value) { SliderValue = value; GUI.pending = new GUI.Input { Number = number, Type = EventType.MouseDrag }; }
+        public static void Scroll(int number, float y) { ScrollValue = y; GUI.pending = new GUI.Input { Number = number, Type = EventType.ScrollWheel }; }
+        /// <summary>Presses the left button at a screen point, drags it by the delta and releases it.</summary>
+        public static void Drag(Vector2 at, Vector2 by)
+        {
+            GUI.mouse.Enqueue(new Event(EventType.MouseDown) { mousePosition = at });
+            GUI.mouse.Enqueue(new Event(EventType.MouseDrag) { mousePosition = at + by, delta = by });
+            GUI.mouse.Enqueue(new Event(EventType.MouseUp) { mousePosition = at + by });
+        }
     }
 }

@@ -27,11 +27,13 @@ namespace KerbalMemorial.Tests
             string output = Host.Run("screen\n");
             Assert.Contains("[KerbalMemorial] Version KerbalMemorial", output);
             Assert.Contains("toolbar mods registered: KerbalMemorial", output);
-            Assert.DoesNotContain("popup", output);
+            Assert.DoesNotContain("== Incorrect", output);
 
             string root = Host.NewRoot();
             Directory.Move(Path.Combine(root, "GameData", "KerbalMemorial", "Plugins"), Path.Combine(root, "GameData", "Elsewhere"));
-            Assert.Contains("popup Incorrect KerbalMemorial Installation", Host.Run("screen\n", root));
+            output = Host.Run("screen\npress OK\nscreen\n", root);
+            Assert.Contains("== Incorrect KerbalMemorial Installation", output);
+            Assert.DoesNotContain("== Incorrect", Host.LastScreen(output));
         }
 
         [Fact]
@@ -118,8 +120,10 @@ namespace KerbalMemorial.Tests
         {
             string root = Host.NewRoot();
             string output = Host.Run("install KRASH\nnew k\n" + QuietFlight + "option permanentHistory true\ncrew Jeb\n" +
-                "scene flight\nvessel X FLYING Jeb\nkrash on\nkill Jeb\nwait 2\nscreen\n", root);
+                "scene flight\nvessel X FLYING Jeb\nkrash on\nkill Jeb\nwait 2\nkrash off\nwait 2\ntoolbar\npress Kerbal Memorial\nscreen\n", root);
             Assert.DoesNotContain("Jeb has died", output);
+            Assert.Contains("0 memorial plaques", Host.LastScreen(output));
+            Assert.DoesNotContain("Jeb — ", Host.LastScreen(output));
             Assert.DoesNotContain("CASUALTY", File.ReadAllText(Path.Combine(root, "saves", "k", "KerbalMemorial", "Casualties.cfg")));
         }
 
@@ -151,29 +155,38 @@ namespace KerbalMemorial.Tests
         public void MemorialWindowSearchesFiltersDetailsStatisticsNotesAndExports()
         {
             string root = Host.NewRoot();
-            string output = Host.Run("new w\n" + QuietFlight + "crew Jeb\ncrew Bob\nscene flight\nvessel X FLYING Jeb,Bob\nkill Jeb\nstatus Bob Missing\nwait 1\n" +
-                "toolbar\npress Kerbal Memorial\ntype #9 bob\nscreen\npress Clear\npress Fatal\npress Show Full Details\nscreen\n" +
-                "type #18 Brave to the end\npress Statistics\nscreen\npress Memorial\npress Export CSV\nscreen\n", root);
+            string output = Host.Run("new w\n" + QuietFlight + "crew Jeb\ncrew Bob\nscene flight\nvessel X PRELAUNCH Jeb,Bob\nlaunch\nsituation ORBITING 80000\nkill Jeb\nstatus Bob Missing\nwait 1\n" +
+                "toolbar\npress Kerbal Memorial\ntype #10 bob\nscreen\npress Clear\npress Fatal\npress Show Full Details\nscreen\n" +
+                "type #21 Brave to the end\npress Statistics\nscreen\npress Memorial\npress Export CSV\ndrag 870 650 100 50\nscreen\n", root);
             string[] screens = output.Split("--- screen:");
             Assert.Contains("\"Bob — Missing", screens[1]);
             Assert.DoesNotContain("\"Jeb — Dead", screens[1]);
             Assert.Contains("Career summary", screens[2]);
+            Assert.Contains("Last recorded flight summary", screens[2]);
+            Assert.Contains("Orbit: /     Kerbin: 1", screens[2]);
             Assert.DoesNotContain("\"Bob — Missing", screens[2]);
             Assert.Contains("By cause", screens[3]);
             Assert.Contains("Exported: ", screens[4]);
             Assert.Contains("text area \"Brave to the end\"", screens[4]);
+            Assert.Contains("== Kerbal Memorial at 100,80 size 880x630", screens[4]);
             Assert.Contains("Brave to the end", File.ReadAllText(Directory.GetFiles(Path.Combine(root, "saves", "w", "KerbalMemorial"), "*.csv").Single()));
         }
 
         [Fact]
         public void WallSwitchesThemeAndOpensPlaqueAndInformationPane()
         {
-            string output = Host.Run("new wall\n" + QuietFlight + "crew Jeb\nscene flight\nvessel X FLYING Jeb\nkill Jeb\nwait 1\ntoolbar\nscreen\n" +
-                "press Theme: Classic\nscreen\npress #2\npress Details\nscreen\n");
+            // Fifteen losses fill more rows than the wall shows; Jeb's, the last, is reached by scrolling.
+            string[] others = Enumerable.Range(1, 14).Select(i => "K" + i.ToString("00")).ToArray();
+            string output = Host.Run("new wall\n" + QuietFlight + "crew Jeb\n" + string.Concat(others.Select(k => "crew " + k + "\n")) +
+                "scene flight\nvessel X FLYING Jeb," + string.Join(",", others) + "\n" + string.Concat(others.Select(k => "kill " + k + "\n")) +
+                "wait 1\nkill Jeb\nwait 1\ntoolbar\nscreen\npress Theme: Classic\nscroll #2 1000\nscreen\npress #14\npress Details\nscreen\n");
             string[] screens = output.Split("--- screen:");
             Assert.Contains("image 239x980", screens[1]);
             Assert.Contains("label \"Fallen\"", screens[1]);
+            Assert.Contains("15 memorial plaques", screens[1]);
+            Assert.DoesNotContain("label \"Jeb\"", screens[1]);
             Assert.Contains("[1] button \"Theme: Alternate\"", screens[2]);
+            Assert.Contains("label \"Jeb\"", screens[2]);
             Assert.Contains("== Individual Memorial Plaque", screens[3]);
             Assert.Contains("== Kerbal Information", screens[3]);
             Assert.Contains("label \"Jeb — Dead\"", screens[3]);
@@ -200,7 +213,7 @@ namespace KerbalMemorial.Tests
             string root = Host.NewRoot();
             string output = Host.Run("new e\n" + QuietFlight + "crew Jeb\nscene flight\nvessel X FLYING Jeb\nkill Jeb\nwarp 90000\n" +
                 "scene editor SPH\nscenery\nwait 2\nobjects\ntoolbar\npress Kerbal Memorial\npress Settings / Help\npress Indoor Accident Sign Settings\n" +
-                "slide #25 3\npress #27\nwait 2\nobjects\n", root);
+                "slide #27 3\npress #29\nwait 2\nobjects\n", root);
             Assert.Contains("EditorAccidentSign shows \"4 DAYS\"", output);
             Assert.Contains("object KerbalMemorial Accident Sign at (0.0, 3.2, 0.9) size (3.6,", output);
             Assert.Contains("object KerbalMemorial Accident Sign at (0.0, 3.0, 0.0) size (3.0,", output);
