@@ -24,11 +24,6 @@ static class Program
         string script = null;
         for (int i = 0; i < args.Length; i++)
             if (args[i] == "--root" && i + 1 < args.Length) root = Path.GetFullPath(args[++i]);
-            else if (args[i] == "--screen" && i + 1 < args.Length)
-            {
-                string[] size = args[++i].Split('x');
-                Screen.width = int.Parse(size[0]); Screen.height = int.Parse(size[1]);
-            }
             else script = args[i];
         EngineHost.LogSink = (level, text) => Console.WriteLine("log [" + level + "] " + text);
         TextReader input = script == null ? Console.In : new StreamReader(script);
@@ -78,7 +73,6 @@ static class Program
     }
 
     static ProtoCrewMember Crew(string name) => HighLogic.CurrentGame?.CrewRoster[name] ?? throw new ArgumentException("No crew member " + name);
-    static Vessel Active => Flight.Active;
     static double Number(string[] a, int i, double fallback) => a.Length > i ? double.Parse(a[i], CultureInfo.InvariantCulture) : fallback;
     static string Rest(string[] a, int from) => string.Join(" ", a.Skip(from));
 
@@ -125,13 +119,13 @@ static class Program
                 break;
             case "situation":
                 Flight.Situation(Enum.Parse<Vessel.Situations>(a[1], true));
-                if (a.Length > 2) Active.transform.position = Scenery.Surface(Number(a, 2, 0));
-                Active.UpdatePosition();
-                Console.WriteLine(Active.vesselName + " is " + Active.situation + " at " + Active.altitude.ToString("F0", CultureInfo.InvariantCulture) + " m");
+                if (a.Length > 2) Flight.Active.transform.position = Scenery.Surface(Number(a, 2, 0));
+                Flight.Active.UpdatePosition();
+                Console.WriteLine(Flight.Active.vesselName + " is " + Flight.Active.situation + " at " + Flight.Active.altitude.ToString("F0", CultureInfo.InvariantCulture) + " m");
                 break;
             case "unload":
-                Active.protoVessel = new ProtoVessel(Active); Active.loaded = false;
-                Console.WriteLine(Active.vesselName + " is unloaded");
+                Flight.Active.protoVessel = new ProtoVessel(Flight.Active); Flight.Active.loaded = false;
+                Console.WriteLine(Flight.Active.vesselName + " is unloaded");
                 break;
             case "launch": Flight.Launch(); break;
             case "eva": Flight.Eva(Crew(a[1])); break;
@@ -160,7 +154,6 @@ static class Program
                 Console.WriteLine(a[1] + " is now " + a[2]);
                 break;
             case "wait": Frames((int)Math.Round(Number(a, 1, 1) / FrameSeconds)); break;
-            case "frames": Frames((int)Number(a, 1, 1)); break;
             case "warp":
                 Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + Number(a, 1, 0));
                 Frames(1);
@@ -230,7 +223,6 @@ static class Program
                 Frames(1);
                 PrintPart();
                 break;
-            case "partmenu": PrintPart(); break;
             case "partevent":
                 BaseEvent ev = shownPart.Modules.Select(m => m.Events[a[1]]).FirstOrDefault(e => e != null) ?? throw new ArgumentException("No event " + a[1]);
                 ev.Invoke(); Frames(1); PrintPart();

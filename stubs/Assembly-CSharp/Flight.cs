@@ -46,7 +46,7 @@ public class AvailablePart
 
 public class PartModule : MonoBehaviour
 {
-    [Flags] public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
+    [Flags] public enum StartState { Editor = 1, Landed = 4 }
     private BaseEventList events;
     public Part part;
     /// <summary>The module's [KSPEvent] methods, with their attribute values.</summary>
@@ -203,7 +203,7 @@ public class Vessel : MonoBehaviour
 
 public class Kerbal : MonoBehaviour
 {
-    public enum States { ALIVE, DEAD, BAILED_OUT, NO_SIGNAL }
+    public enum States { ALIVE, DEAD }
     public ProtoCrewMember protoCrewMember;
     public States state;
     public RenderTexture avatarTexture;
@@ -301,7 +301,7 @@ namespace KSP.UI.Screens
 {
     public class ApplicationLauncher
     {
-        [Flags] public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32, ALWAYS = 63 }
+        [Flags] public enum AppScenes { SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32 }
     }
 }
 

@@ -10,12 +10,12 @@ using System.Reflection;
 using UnityEngine;
 
 public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, EDITOR = 6, FLIGHT = 7, TRACKSTATION = 8 }
-public enum ScenarioCreationOptions { None = 0, AddToNewGames = 1, AddToExistingGames = 2, AddToAllGames = 3 }
+public enum ScenarioCreationOptions { None = 0, AddToAllGames = 3 }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, EveryScene = -3, MainMenu = 2, SpaceCentre = 5, EditorAny = 6, Flight = 7, TrackingStation = 8 }
+    public enum Startup { Instantly = -2, EveryScene = -3, MainMenu = 2, EditorAny = 6, Flight = 7 }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
@@ -125,7 +125,7 @@ public static class HighLogic
 
 public class GameParameters
 {
-    [Flags] public enum GameMode { SANDBOX = 1, CAREER = 2, SCIENCE = 4, MISSION = 8, ANY = 15 }
+    [Flags] public enum GameMode { SANDBOX = 1, CAREER = 2, SCIENCE = 4, ANY = 15 }
     [AttributeUsage(AttributeTargets.Field)]
     public class CustomParameterUI : Attribute { public string title, toolTip = ""; public CustomParameterUI(string title) { this.title = title; } }
     [AttributeUsage(AttributeTargets.Field)]
@@ -204,7 +204,7 @@ public class ProtoCrewMember
 {
     public enum RosterStatus { Available, Assigned, Dead, Missing }
     public enum Gender { Male, Female }
-    public enum KerbalType { Crew, Applicant, Unowned, Tourist }
+    public enum KerbalType { Crew, Tourist }
     private RosterStatus status;
     public string name;
     public string trait = "Pilot";
@@ -343,7 +343,7 @@ public static class KSPUtil
     }
 }
 
-public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER, UPPER_RIGHT, LOWER_CENTER }
+public enum ScreenMessageStyle { UPPER_LEFT }
 
 public static class ScreenMessages
 {

@@ -11,7 +11,7 @@ namespace FlightTracker
     public class FlightTrackerApi : MonoBehaviour
     {
         public static FlightTrackerApi Instance;
-        public static EventData<ProtoCrewMember> OnFlightTrackerUpdated = new EventData<ProtoCrewMember>("OnFlightTrackerUpdated");
+        public static EventData<ProtoCrewMember> OnFlightTrackerUpdated = new();
         private readonly Dictionary<string, double> launched = new Dictionary<string, double>();
         private readonly Dictionary<string, int> flights = new Dictionary<string, int>();
         private readonly Dictionary<string, double> missionSeconds = new Dictionary<string, double>();

@@ -5,11 +5,10 @@ namespace KSP_Log
 {
     public class Log
     {
-        public enum LEVEL { OFF = 0, ERROR = 1, WARNING = 2, INFO = 3, DETAIL = 4, TRACE = 5 }
+        public enum LEVEL { ERROR = 1, WARNING = 2, INFO = 3 }
         private readonly string title;
         public LEVEL level;
         public Log(string title, LEVEL level) { this.title = title; this.level = level; }
-        public void Error(string message) { if (level >= LEVEL.ERROR) Debug.LogError(title + ": " + message); }
         public void Warning(string message) { if (level >= LEVEL.WARNING) Debug.LogWarning(title + ": " + message); }
         public void Info(string message) { if (level >= LEVEL.INFO) Debug.Log(title + ": " + message); }
     }

@@ -15,7 +15,6 @@ namespace ToolbarControl_NS
         public string ToolTip { get; private set; }
         public Texture2D Icon { get; private set; }
         public bool Enabled { get; private set; }
-        public ApplicationLauncher.AppScenes Scenes { get; private set; }
 
         public static bool RegisterMod(string nameSpace, string displayName, bool useBlizzy, bool useStock, bool noneAllowed)
         {
@@ -25,7 +24,7 @@ namespace ToolbarControl_NS
         public void AddToAllToolbars(Callback onTrue, Callback onFalse, ApplicationLauncher.AppScenes visibleInScenes, string nameSpace, string toolbarId,
             string largeToolbarIcon, string smallToolbarIcon, string toolTip)
         {
-            this.onTrue = onTrue; this.onFalse = onFalse; Scenes = visibleInScenes; ToolTip = toolTip;
+            this.onTrue = onTrue; this.onFalse = onFalse; ToolTip = toolTip;
             Icon = GameDatabase.Instance.GetTexture(largeToolbarIcon, false);
             if (Icon == null) Debug.LogWarning("[ToolbarControl] Icon not found: " + largeToolbarIcon);
             if (!Buttons.Contains(this)) Buttons.Add(this);

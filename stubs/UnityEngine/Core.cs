@@ -22,7 +22,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -39,14 +38,9 @@ namespace UnityEngine
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keepOnLoad = true;
         }
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static Object Instantiate(Object original)
-        {
-            if (original is GameObject go) return go.Clone(null);
-            if (original is Component c) return c.gameObject.Clone(null).GetComponent(c.GetType());
-            if (original is Material m) return new Material(m);
-            throw new NotSupportedException("Instantiate " + original.GetType());
-        }
+        /// <summary>Copies a game object, the only kind the mod instantiates.</summary>
+        public static T Instantiate<T>(T original) where T : Object =>
+            original is GameObject go ? (T)(Object)go.Clone(null) : throw new NotSupportedException("Instantiate " + original.GetType());
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
         /// <summary>Components of the type on active game objects, as Unity returns them.</summary>
         public static Object[] FindObjectsOfType(Type type)
@@ -74,8 +68,6 @@ namespace UnityEngine
             components.Add(transform);
             EngineHost.objects.Add(this);
         }
-        public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -89,7 +81,6 @@ namespace UnityEngine
             if (component is MonoBehaviour behaviour) EngineHost.Awake(behaviour);
             return component;
         }
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault(c => !((Component)(object)c).destroyed);
         public T[] GetComponents<T>() where T : class => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInParent<T>() where T : class
@@ -139,7 +130,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get { return gameObject == null ? base.name : gameObject.name; } set { if (gameObject == null) base.name = value; else gameObject.name = value; } }
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
@@ -148,7 +138,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Transform : Component, IEnumerable<Transform>
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
@@ -156,19 +146,16 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
         internal Transform() { }
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true;
             return false;
         }
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 worldPosition = position, worldScale = lossyScale;
@@ -193,10 +180,7 @@ namespace UnityEngine
             set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
-        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
@@ -237,7 +221,6 @@ namespace UnityEngine
     {
         public static float realtimeSinceStartup { get; internal set; }
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         /// <summary>Game time's speed; 0 stops it, as the game does while paused.</summary>
         public static float timeScale { get; set; } = 1;
     }
@@ -251,7 +234,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => EngineHost.Write("LOG", message);
         public static void LogWarning(object message) => EngineHost.Write("WARN", message);
-        public static void LogError(object message) => EngineHost.Write("ERROR", message);
     }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
@@ -306,7 +288,6 @@ namespace UnityEngine
         /// <summary>One frame: Start, Update, LateUpdate, canvases, the GUI passes, then destroys.</summary>
         public static void RunFrame(float seconds)
         {
-            Time.deltaTime = seconds;
             Time.realtimeSinceStartup += seconds;
             Time.time += seconds * Time.timeScale;
             foreach (MonoBehaviour b in Behaviours())

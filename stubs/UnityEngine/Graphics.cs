@@ -62,7 +62,6 @@ namespace UnityEngine
         }
         private void CheckReadable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable."); }
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])pixels.Clone(); }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public Color GetPixel(int x, int y) { CheckReadable(); return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -71,7 +70,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new UnityException("SetPixels32: size mismatch");
             Array.Copy(colors, pixels, colors.Length);
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors) => SetPixels32(x, y, blockWidth, blockHeight, colors, 0);
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel)
         {
             CheckReadable();
@@ -93,8 +91,6 @@ namespace UnityEngine
                     pixels[dy * width + dx] = active.pixels[sy * active.width + sx];
                 }
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
         internal void Load(int w, int h, byte[] rgbaTopDown, bool markNonReadable)
         {
@@ -134,7 +130,6 @@ namespace UnityEngine
             }
             catch (Exception) { return false; }
         }
-        public static bool LoadImage(this Texture2D texture, byte[] data) => LoadImage(texture, data, false);
         public static byte[] EncodeToPNG(this Texture2D texture)
         {
             if (!texture.isReadable) throw new UnityException("EncodeToPNG: texture is not readable");
@@ -165,14 +160,6 @@ namespace UnityEngine
             return texture;
         }
         public static void ReleaseTemporary(RenderTexture texture) { if (temporaries.Remove(texture)) texture.Release(); }
-        /// <summary>Fills the texture from top-down RGBA bytes, as a camera image arrives.</summary>
-        public void Fill(int w, int h, byte[] rgbaTopDown)
-        {
-            var image = new Texture2D(w, h);
-            image.Load(w, h, rgbaTopDown, false);
-            Graphics.Blit(image, this);
-            Create();
-        }
     }
 
     public static class Graphics
@@ -193,11 +180,10 @@ namespace UnityEngine
         private Color[] vertexColors = new Color[0];
         private List<int[]> submeshes = new List<int[]> { new int[0] };
         public Bounds bounds;
-        public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = (Vector3[])value.Clone(); } }
-        public Vector3[] normals { get { return (Vector3[])norms.Clone(); } set { norms = (Vector3[])value.Clone(); } }
-        public Vector2[] uv { get { return (Vector2[])uvs.Clone(); } set { uvs = (Vector2[])value.Clone(); } }
-        public Color[] colors { get { return (Color[])vertexColors.Clone(); } set { vertexColors = (Color[])value.Clone(); } }
-        public int[] triangles { get { return submeshes.SelectMany(s => s).ToArray(); } set { submeshes = new List<int[]> { Check(value) }; } }
+        public Vector3[] vertices { set { verts = (Vector3[])value.Clone(); } }
+        public Vector3[] normals { set { norms = (Vector3[])value.Clone(); } }
+        public Vector2[] uv { set { uvs = (Vector2[])value.Clone(); } }
+        public int[] triangles { set { submeshes = new List<int[]> { Check(value) }; } }
         public int subMeshCount
         {
             get { return submeshes.Count; }
@@ -245,7 +231,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -256,9 +241,7 @@ namespace UnityEngine
         public bool receiveShadows = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get { return materials.Length > 0 ? materials[0] : null; } set { materials = new[] { value }; } }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public Material[] sharedMaterials { get { return (Material[])materials.Clone(); } set { materials = (Material[])value.Clone(); } }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => blocks[-1] = properties;
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => blocks[materialIndex] = properties;
         protected virtual Bounds LocalBounds => new Bounds();
         /// <summary>World box around the local bounds carried through the transform.</summary>
@@ -292,9 +275,8 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        private Bounds? explicitBounds;
         public Mesh sharedMesh;
-        public Bounds localBounds { get { return explicitBounds ?? (sharedMesh == null ? new Bounds() : sharedMesh.bounds); } set { explicitBounds = value; } }
+        public Bounds localBounds => sharedMesh == null ? new Bounds() : sharedMesh.bounds;
         protected override Bounds LocalBounds => localBounds;
     }
 
@@ -318,7 +300,6 @@ namespace UnityEngine
         public Color color = Color.white;
         public int renderQueue = 2000;
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; name = source.name; foreach (var t in source.textures) textures[t.Key] = t.Value; }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public bool HasProperty(string property) => property == "_MainTex" || property == "_Color";
         public void SetTexture(string property, Texture texture) => textures[property] = texture;
@@ -336,8 +317,7 @@ namespace UnityEngine
 
     public struct CharacterInfo
     {
-        public int index, size, advance, minX, maxX, minY, maxY;
-        public FontStyle style;
+        public int advance, minX, maxX, minY, maxY;
         public Vector2 uvBottomLeft, uvTopLeft, uvTopRight, uvBottomRight;
     }
 
@@ -350,8 +330,8 @@ namespace UnityEngine
         public Material material { get; }
         public Font()
         {
+            // No glyph art: the atlas is plain.
             var atlas = new Texture2D(256, 256, TextureFormat.Alpha8, false) { name = "Font Texture" };
-            for (int i = 0; i < atlas.pixels.Length; i++) atlas.pixels[i] = new Color32(0, 0, 0, (byte)((i * 7) % 256));
             material = new Material(Shader.Find("Unlit/Transparent")) { mainTexture = atlas };
         }
         public void RequestCharactersInTexture(string characters, int size, FontStyle style)
@@ -370,7 +350,7 @@ namespace UnityEngine
             float u = (ch % 16) / 16f, v = (ch / 16 % 16) / 16f;
             info = new CharacterInfo
             {
-                index = ch, size = size, style = style, advance = Mathf.RoundToInt(size * .62f),
+                advance = Mathf.RoundToInt(size * .62f),
                 minX = 0, maxX = blank ? 0 : width,
                 minY = blank ? 0 : descender ? -Mathf.RoundToInt(size * .2f) : 0,
                 maxY = blank ? 0 : Mathf.RoundToInt(size * .7f),
@@ -407,7 +387,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main { get; set; }
+        public static Camera main { get; }
         public RenderTexture targetTexture;
         /// <summary>The scene is not rendered here; the target keeps the image the host gave it.</summary>
         public void Render() { if (targetTexture != null) targetTexture.Create(); }
@@ -443,7 +423,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public static class Physics

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,11 +17,21 @@ namespace KerbalMemorial.Tests
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "KerbalMemorial.sln"))) dir = dir.Parent;
             return dir?.FullName ?? throw new InvalidOperationException("Repository root not found");
         }
+        private static readonly List<string> temporary = new List<string>();
+        static Host() => AppDomain.CurrentDomain.ProcessExit += (sender, e) => { foreach (string dir in temporary) if (Directory.Exists(dir)) Directory.Delete(dir, true); };
+
+        /// <summary>A new folder's path under the system's temporary folder; the folder is removed when the tests end.</summary>
+        internal static string TempFolder(string prefix)
+        {
+            string path = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
+            lock (temporary) temporary.Add(path);
+            return path;
+        }
         private static string HostDll => Path.Combine(Repo, "host", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "host.dll");
 
         internal static string NewRoot()
         {
-            string root = Path.Combine(Path.GetTempPath(), "kerbalmemorial-" + Guid.NewGuid().ToString("N"));
+            string root = TempFolder("kerbalmemorial-");
             string source = Path.Combine(Repo, "GameData");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {

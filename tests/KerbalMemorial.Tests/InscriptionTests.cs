@@ -18,7 +18,7 @@ namespace KerbalMemorial.Tests
         [Fact]
         public void PoolsReadOnlyTextFilesOfTheirStatus()
         {
-            string root = Path.Combine(Path.GetTempPath(), "inscriptions-" + System.Guid.NewGuid().ToString("N"));
+            string root = Host.TempFolder("inscriptions-");
             Directory.CreateDirectory(Path.Combine(root, "Missing"));
             File.WriteAllLines(Path.Combine(root, "Missing", "a.txt"), new[] { "- Lost" });
             File.WriteAllLines(Path.Combine(root, "Missing", "b.md"), new[] { "Ignored" });
@@ -36,6 +36,7 @@ namespace KerbalMemorial.Tests
             Assert.True(Inscriptions.Assign(record, () => "Epitaph", () => "Still out there"));
             Assert.False(Inscriptions.NeedsMessage(record));
             Assert.Equal("Still out there", Inscriptions.Display(record));
+            Assert.Equal("Notes here", Inscriptions.Display(new Casualty { Status = "Dead", Notes = "Notes here" }));
             record.Status = "Dead";
             Assert.Null(Inscriptions.FatalMessage(record));
             Assert.True(Inscriptions.Assign(record, () => "Epitaph"));
@@ -54,7 +55,6 @@ namespace KerbalMemorial.Tests
             Assert.True(Inscriptions.Backfill(new[] { live }, archive, () => "New"));
             Assert.Equal("Kept", live.Inscription);
             Assert.Equal("New", orphan.Inscription);
-            Assert.Equal("Notes here", Inscriptions.Display(new Casualty { Status = "Dead", Notes = "Notes here" }));
         }
 
         [Fact]

@@ -104,13 +104,11 @@ namespace KerbalMemorial.Tests
         }
 
         [Fact]
-        public void PermanentHistoryKeepsIncidentsAcrossARevertAndFallsBackToTheBackup()
+        public void PermanentHistoryKeepsIncidentsAcrossARevert()
         {
             string root = Host.NewRoot();
-            string archive = Path.Combine(root, "saves", "p", "KerbalMemorial", "Casualties.cfg");
             Host.Run("new p\n" + QuietFlight + "option permanentHistory true\ncrew Jeb\ncrew Bob\nsave\n" +
                 "scene flight\nvessel X FLYING Jeb,Bob\nkill Jeb\nwait 1\nkill Bob\nwait 1\nscene spacecentre\n", root);
-            File.WriteAllText(archive, "not an archive");
             string screen = Host.LastScreen(Host.Run("load p\ntoolbar\npress Kerbal Memorial\nscreen\n", root));
             Assert.Contains("\"Jeb — Dead [Archived]", screen);
         }

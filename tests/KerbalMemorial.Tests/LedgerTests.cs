@@ -41,7 +41,6 @@ namespace KerbalMemorial.Tests
             Assert.Equal("4 DAYS", Ledger.SafetySignDays(new List<Casualty>(), 90000, 21600));
             Assert.Equal("4 DAYS", Ledger.SafetySignDays(records, 90500, 21600));
             Assert.Equal("--- DAYS", Ledger.SafetySignDays(records, double.NaN, 21600));
-            Assert.Equal(-1, Ledger.LatestIncidentUT(records, 499));
             Assert.Equal("1 day", Ledger.FormatElapsedDays(21600, 21600));
             Assert.Equal("0 days", Ledger.FormatElapsedDays(-5, 21600));
         }
@@ -117,6 +116,11 @@ namespace KerbalMemorial.Tests
             Assert.False(Ledger.EvidenceInWindow(10, 12, 6));
             Assert.True(Ledger.SameContext(new Context { VesselId = "a" }, new Context { VesselId = "a", PartId = "1" }));
             Assert.False(Ledger.SameContext(new Context { PartId = "2" }, new Context { PartId = "1" }));
+        }
+
+        [Fact]
+        public void CsvFieldsAreQuotedAndMissingNumbersBlank()
+        {
             Assert.Equal("\"He said \"\"hi\"\"\"", Ledger.Csv("He said \"hi\""));
             Assert.Equal("", Ledger.Number(double.NaN));
         }

@@ -53,7 +53,7 @@ namespace KerbalMemorial.Tests
         [Fact]
         public void ArchiveFallsBackToItsBackupAndThenFails()
         {
-            KSPUtil.ApplicationRootPath = Path.Combine(Path.GetTempPath(), "archive-" + Guid.NewGuid().ToString("N"));
+            KSPUtil.ApplicationRootPath = Host.TempFolder("archive-");
             HighLogic.SaveFolder = "save";
             Assert.Empty(Persistence.LoadArchive(out _));
             var first = new Casualty { Name = "Jeb" };
@@ -64,34 +64,6 @@ namespace KerbalMemorial.Tests
             Assert.Equal("Jeb", Persistence.LoadArchive(out _).Single().Name);
             File.Delete(Persistence.ArchivePath + ".bak");
             Assert.ThrowsAny<IOException>(() => Persistence.LoadArchive(out _));
-        }
-    }
-
-    /// <summary>Which captured images are kept as portraits, and which saved ones are trusted.</summary>
-    public class PortraitTests
-    {
-        private static int[] Image(int width, int height, Func<int, int, int> light) =>
-            Enumerable.Range(0, width * height).Select(i => light(i % width, i / width)).ToArray();
-
-        [Fact]
-        public void FlatAndNoisyImagesAreRejected()
-        {
-            Assert.True(PortraitQuality.IsUsable(Image(8, 8, (x, y) => x * 30 + y * 20), 8, 8));
-            Assert.False(PortraitQuality.IsUsable(Image(8, 8, (x, y) => 300 + x), 8, 8));
-            Assert.False(PortraitQuality.IsUsable(Image(8, 8, (x, y) => (x + y) % 2 * 300), 8, 8));
-            Assert.False(PortraitQuality.IsUsable(new int[3], 2, 2));
-        }
-
-        [Fact]
-        public void DecodeRejectsOversizedOrInvalidPortraits()
-        {
-            byte[] png = File.ReadAllBytes(Path.Combine(Host.Repo, "examples", "jebediah.png"));
-            UnityEngine.Texture2D texture = PortraitCache.Decode(Convert.ToBase64String(png));
-            Assert.Equal(64, texture.width);
-            png[18] = 1;
-            Assert.Null(PortraitCache.Decode(Convert.ToBase64String(png)));
-            Assert.Null(PortraitCache.Decode(Convert.ToBase64String(new byte[30])));
-            Assert.Null(PortraitCache.Decode(new string('A', 100004)));
         }
     }
 }

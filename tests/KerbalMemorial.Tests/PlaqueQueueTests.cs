@@ -19,6 +19,11 @@ namespace KerbalMemorial.Tests
             queue.Clear();
             Assert.False(queue.Observe(Death("a"), false, false));
             Assert.Equal(0, queue.Count);
+        }
+
+        [Fact]
+        public void DelayAndFadeDurationAreClamped()
+        {
             Assert.Equal(5, FatalityPlaqueQueue.ClampDelay(7));
             Assert.Equal(FatalityPlaqueQueue.DefaultFadeDuration, FatalityPlaqueQueue.ClampFadeDuration(double.NaN));
         }
