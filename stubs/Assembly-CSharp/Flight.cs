@@ -14,7 +14,6 @@ public struct Vector3d
     public double magnitude => Math.Sqrt(x * x + y * y + z * z);
     public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
 }
@@ -72,7 +71,7 @@ public class PartModule : MonoBehaviour
 
 public class PartVariant
 {
-    public string Name, DisplayName;
+    public string Name;
 }
 
 public class ModulePartVariants : PartModule
@@ -82,7 +81,7 @@ public class ModulePartVariants : PartModule
     public override void OnLoad(ConfigNode node)
     {
         foreach (ConfigNode variant in node.GetNodes("VARIANT"))
-            variantList.Add(new PartVariant { Name = variant.GetValue("name"), DisplayName = variant.GetValue("displayName") ?? variant.GetValue("name") });
+            variantList.Add(new PartVariant { Name = variant.GetValue("name") });
         SelectedVariant = variantList.FirstOrDefault(v => v.Name == node.GetValue("baseVariant")) ?? variantList.FirstOrDefault();
     }
     public void SetVariant(string variantName) => SelectedVariant = variantList.First(v => v.Name == variantName);

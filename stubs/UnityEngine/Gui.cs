@@ -81,12 +81,8 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle(), button = new GUIStyle { alignment = TextAnchor.MiddleCenter }, toggle = new GUIStyle();
     }
 
-    public sealed class GUILayoutOption
-    {
-        internal readonly string Kind;
-        internal readonly float Value;
-        internal GUILayoutOption(string kind, float value) { Kind = kind; Value = value; }
-    }
+    /// <summary>Layout options do not change what is recorded.</summary>
+    public sealed class GUILayoutOption { internal GUILayoutOption() { } }
 
     public static class GUI
     {
@@ -209,11 +205,11 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinHeight(float height) => new GUILayoutOption("MinHeight", height);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand ? 1 : 0);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
+        public static GUILayoutOption MinHeight(float height) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption();
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => GUI.DrawWindow(id, screenRect, func, text);
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(new Rect(), text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(new Rect(), text, style);
