@@ -60,7 +60,6 @@ namespace UnityEngine
         private bool active = true;
         public int layer;
         public Transform transform { get; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;

@@ -22,7 +22,6 @@ namespace UnityEngine
         /// <summary>Far outside every window, so nothing is hovered.</summary>
         public Vector2 mousePosition = new Vector2(-10000, -10000);
         public Vector2 delta;
-        public Event() { }
         internal Event(EventType type) { this.type = rawType = type; }
         public void Use() { type = EventType.Used; }
     }
@@ -214,7 +213,6 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(new Rect(), text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(new Rect(), text, style);
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Label(new Rect(), content, GUI.skin.label);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(new Rect(), content, style);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(new Rect(), text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
