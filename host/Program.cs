@@ -183,9 +183,7 @@ static class Program
                 break;
             case "drag":
                 EngineHost.Drag(new Vector2((float)Number(a, 1, 0), (float)Number(a, 2, 0)), new Vector2((float)Number(a, 3, 0), (float)Number(a, 4, 0)));
-                Frames(1);
-                Console.WriteLine(EngineHost.LastInputFound ? "dragged" : "no window there");
-                Frames(1);
+                Input("dragged", "no window there");
                 break;
             case "screen": PrintScreen(); break;
             case "objects": PrintObjects(a.Length > 1 ? Rest(a, 1) : "KerbalMemorial"); break;
@@ -283,10 +281,10 @@ static class Program
         throw new ArgumentException("No option " + field);
     }
 
-    static void Input()
+    static void Input(string found = "pressed", string missing = "no such control")
     {
         Frames(1);
-        Console.WriteLine(EngineHost.LastInputFound ? "pressed" : "no such control");
+        Console.WriteLine(EngineHost.LastInputFound ? found : missing);
         Frames(1);
     }
 

@@ -236,11 +236,14 @@ static class Flight
         string title = part.partInfo.title;
         double value = a.Length > 2 && double.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : double.NaN;
         string speed = double.IsNaN(value) ? "" : " at " + value.ToString("F1", CultureInfo.InvariantCulture) + " m/s";
-        if (speed != "" && a[1].ToLowerInvariant() is "crash" or "splashdown") v.srfSpeed = value;
         switch (a[1].ToLowerInvariant())
         {
-            case "crash": GameEvents.onCrash.Fire(new EventReport(FlightEvents.CRASH, part, title, "the surface", 0, title + " crashed" + speed)); break;
-            case "splashdown": GameEvents.onCrashSplashdown.Fire(new EventReport(FlightEvents.SPLASHDOWN_CRASH, part, title, "the water", 0, title + " hit the water" + speed)); break;
+            case "crash":
+                if (!double.IsNaN(value)) v.srfSpeed = value;
+                GameEvents.onCrash.Fire(new EventReport(FlightEvents.CRASH, part, title, "the surface", 0, title + " crashed" + speed)); break;
+            case "splashdown":
+                if (!double.IsNaN(value)) v.srfSpeed = value;
+                GameEvents.onCrashSplashdown.Fire(new EventReport(FlightEvents.SPLASHDOWN_CRASH, part, title, "the water", 0, title + " hit the water" + speed)); break;
             case "collision":
                 string other = a.Length > 2 ? a[2] : "";
                 GameEvents.onCollision.Fire(new EventReport(FlightEvents.COLLISION, part, title, other, 0, title + " collided into " + other)); break;
