@@ -190,10 +190,9 @@ namespace KerbalMemorial
         internal static bool FillPair(Casualty live, Casualty archived, Func<string> pick,
             Func<string> pickMissing = null)
         {
-            AssignFrom(live, archived, pick, pickMissing);
+            bool changed = AssignFrom(live, archived, pick, pickMissing);
             // Live is filled first so that the archived twin can copy the message just set on it.
-            // Only the archived result is returned.
-            return AssignFrom(archived, live, pick, pickMissing);
+            return AssignFrom(archived, live, pick, pickMissing) | changed;
         }
 
         // Fills live records together with their archived twins, then archived records without a live twin.

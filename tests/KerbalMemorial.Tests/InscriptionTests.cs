@@ -55,6 +55,10 @@ namespace KerbalMemorial.Tests
             Assert.True(Inscriptions.Backfill(new[] { live }, archive, () => "New"));
             Assert.Equal("Kept", live.Inscription);
             Assert.Equal("New", orphan.Inscription);
+            // A live record that copies a complete twin's epitaph is still a change.
+            var again = new Casualty { Id = "1", Status = "Dead" };
+            Assert.True(Inscriptions.Backfill(new[] { again }, archive, () => "New"));
+            Assert.Equal("Kept", again.Inscription);
         }
 
         [Fact]
