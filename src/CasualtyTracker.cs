@@ -59,7 +59,7 @@ namespace KerbalMemorial
         /// Active also requires this to be the current instance and the save that was loaded, with
         /// no Krash simulation running.
         /// </summary>
-        private bool Active => ready && (UnityEngine.Object)Instance == (UnityEngine.Object)this && HighLogic.CurrentGame != null &&
+        private bool Active => ready && Instance == this && HighLogic.CurrentGame != null &&
             saveFolder == HighLogic.SaveFolder && !KrashIntegration.IsSimulationActive;
         internal bool IsReady => Active && initialized;
         private static IEnumerable<ProtoCrewMember> Roster() => HighLogic.CurrentGame == null ? Enumerable.Empty<ProtoCrewMember>() :

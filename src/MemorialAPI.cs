@@ -35,12 +35,12 @@ namespace KerbalMemorial {
 		/// longer moved.
 		/// </summary>
 		private sealed class Entry { internal string Id; internal double ReadyAt, Delay; internal bool Started; }
-		private readonly System.Collections.Generic.Queue<Entry> pending = new System.Collections.Generic.Queue<Entry>();
+		private readonly Queue<Entry> pending = new Queue<Entry>();
 		/// <summary>
 		/// Ids stay here after Acknowledge and Clear, so a record is queued at most once in this
 		/// queue's lifetime.
 		/// </summary>
-		private readonly System.Collections.Generic.HashSet<string> accepted = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+		private readonly HashSet<string> accepted = new HashSet<string>(StringComparer.Ordinal);
 
 		internal int Count => pending.Count;
 		internal string Current => pending.Count > 0 ? pending.Peek().Id : null;
@@ -84,7 +84,7 @@ namespace KerbalMemorial {
 			if (pending.Count < 2 || pending.Peek().Id != id) return false;
 			// Skips the head and reads the second entry. The head is released only when that
 			// follower is ready.
-			using(System.Collections.Generic.Queue<Entry>.Enumerator entries=pending.GetEnumerator()) { entries.MoveNext(); entries.MoveNext(); if(now<entries.Current.ReadyAt) return false; }
+			using(Queue<Entry>.Enumerator entries=pending.GetEnumerator()) { entries.MoveNext(); entries.MoveNext(); if(now<entries.Current.ReadyAt) return false; }
 			return Acknowledge(id);
 		}
 
@@ -107,7 +107,7 @@ namespace KerbalMemorial {
 		private bool lookedUp;
 
 		// Keyed by the exact stock GameObject that received a gate.
-		private readonly System.Collections.Generic.Dictionary<GameObject, CanvasGroup> held = new System.Collections.Generic.Dictionary<GameObject, CanvasGroup>();
+		private readonly Dictionary<GameObject, CanvasGroup> held = new Dictionary<GameObject, CanvasGroup>();
 		private bool failed;
 
 		internal bool IsHolding { get { foreach(var group in held.Values) if(group != null && group.gameObject.activeInHierarchy) return true; return false; } }
@@ -237,7 +237,7 @@ namespace KerbalMemorial {
 				if (!warned && persistentMember == null) { RegisterToolbar.Log.Warning("[KerbalMemorial] KRASH simulation flag not found; using its revert-file fallback."); warned = true; }
 				// Simulation counts as active when KRASHRevert.sfs exists in the current save's
 				// folder.
-				return !string.IsNullOrEmpty(HighLogic.SaveFolder) && System.IO.File.Exists(System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "saves", HighLogic.SaveFolder, "KRASHRevert.sfs"));
+				return !string.IsNullOrEmpty(HighLogic.SaveFolder) && File.Exists(Path.Combine(KSPUtil.ApplicationRootPath, "saves", HighLogic.SaveFolder, "KRASHRevert.sfs"));
 			}
 		}
 	}

@@ -338,9 +338,9 @@ namespace KerbalMemorial
             // the reference strings, "Hg" and the '?' fallback are requested along with every
             // shown name, date and inscription. These literals must stay in step with the
             // Reference constants.
-            System.Collections.Generic.HashSet<char> nameLetters = new System.Collections.Generic.HashSet<char>(
+            HashSet<char> nameLetters = new HashSet<char>(
                 "Jebediah KermanYear 1, Day 123Hg?");
-            System.Collections.Generic.HashSet<char> inscriptionLetters = new System.Collections.Generic.HashSet<char>(
+            HashSet<char> inscriptionLetters = new HashSet<char>(
                 "Forever among the stars, remembered.Hg?");
             foreach (Slot item in slots)
             {
@@ -367,10 +367,9 @@ namespace KerbalMemorial
                 if (slot.Root == null) continue;
                 // A root without lettering meshes has nothing to lay out.
                 if (slot.NameMesh == null || slot.DateMesh == null) continue;
-                bool individualWallCases = slot.Alternate;
-                Rect nameArea = individualWallCases ? new Rect(.290f, .09f, .640f, .19f)
+                Rect nameArea = slot.Alternate ? new Rect(.290f, .09f, .640f, .19f)
                     : new Rect(.357f, .100f, .515f, .170f);
-                Rect dateArea = individualWallCases ? new Rect(.290f, .350f, .640f, .180f)
+                Rect dateArea = slot.Alternate ? new Rect(.290f, .350f, .640f, .180f)
                     : new Rect(.405f, .347f, .425f, .170f);
                 Color ink = Color.white;
                 BuildLettering(slot.NameMesh, MeasureLine(slot.Name), nameReference, heightReference,
@@ -379,7 +378,7 @@ namespace KerbalMemorial
                     dateArea, ink);
                 slot.NameRenderer.sharedMaterial = letteringMaterial;
                 slot.DateRenderer.sharedMaterial = letteringMaterial;
-                Rect inscriptionArea = individualWallCases
+                Rect inscriptionArea = slot.Alternate
                     ? new Rect(.042f, .663f, .916f, .275f)
                     : new Rect(.065f, .590f, .870f, .270f);
                 // Narrows the area to its middle 80%. For bronze, x becomes .065 + .087 = .152 and
@@ -603,9 +602,8 @@ namespace KerbalMemorial
                     // characters over 2 lines.
                     int characters = Math.Max(1, estimateLines.Max(line => line.Length));
                     float lineHeight = LetteringFontSize;
-                    float natural = Mathf.Min(area.width * Width / (characters * .6f),
+                    scale = Mathf.Min(area.width * Width / (characters * .6f),
                         area.height * Height / estimateLines.Length) / lineHeight;
-                    scale = natural;
                 }
 
                 textObject.transform.SetParent(parent, false);

@@ -32,8 +32,8 @@ IndividualPlaqueWindow OutgoingPlaque{get{return deathPlaqueUsesB?deathPlaqueA:d
 /// same window while it fades out. The two constants must differ from each other and from the other
 /// XOR constants used below.
 /// </summary>
-int DeathPlaqueId{get{return GetInstanceID()^(deathPlaqueUsesB?unchecked((int)0x4b4d4500):unchecked((int)0x4b4d4400));}}
-int OutgoingPlaqueId{get{return GetInstanceID()^(deathPlaqueUsesB?unchecked((int)0x4b4d4400):unchecked((int)0x4b4d4500));}}
+int DeathPlaqueId{get{return GetInstanceID()^(deathPlaqueUsesB?0x4b4d4500:0x4b4d4400);}}
+int OutgoingPlaqueId{get{return GetInstanceID()^(deathPlaqueUsesB?0x4b4d4400:0x4b4d4500);}}
 public void Start(){
 if(toolbarController!=null||(!HighLogic.LoadedSceneIsFlight&&!HighLogic.LoadedSceneIsEditor&&HighLogic.LoadedScene!=GameScenes.SPACECENTER&&HighLogic.LoadedScene!=GameScenes.TRACKSTATION))return;
 rect=lastRect;
@@ -104,8 +104,7 @@ public void OnGUI(){
 if(!subscribed)return;
 // OnGUI can run before LateUpdate or the canvas hook has seen a new queue or new entries. Syncing
 // here makes the gate hold from the first frame a plaque could be drawn.
-FatalityPlaqueQueue early=CurrentDeathQueue();if(!ReferenceEquals(early,presentingQueue)||(early!=null&&early.Count>0&&!resultsGate.IsHolding))SyncFlightResults();
-FatalityPlaqueQueue deathQueue=early;
+FatalityPlaqueQueue deathQueue=CurrentDeathQueue();if(!ReferenceEquals(deathQueue,presentingQueue)||(deathQueue!=null&&deathQueue.Count>0&&!resultsGate.IsHolding))SyncFlightResults();
 // While plaques are pending, they replace every other window. Any resize in progress is dropped,
 // and manual windows come back only from a later Layout event.
 if(deathQueue!=null&&deathQueue.Count>0){resumeManualOnLayout=true;CancelResize();
@@ -125,12 +124,12 @@ outdoorSignSettings=FlightAccidentSigns.Instance;
 // The request is made from inside another window's Draw. It is carried out here on Layout, so the
 // settings window first appears in a full frame.
 if(openOutdoorRequested&&Event.current.type==EventType.Layout){openOutdoorRequested=false;if(HighLogic.LoadedSceneIsFlight&&outdoorSignSettings!=null)outdoorSignSettings.OpenSettings();}
-if(outdoorSignSettings!=null&&HighLogic.LoadedSceneIsFlight)outdoorSignSettings.DrawSettingsWindow(GetInstanceID()^unchecked((int)0x4b4d4f00));
+if(outdoorSignSettings!=null&&HighLogic.LoadedSceneIsFlight)outdoorSignSettings.DrawSettingsWindow(GetInstanceID()^0x4b4d4f00);
 if(!wall.IsOpen||CasualtyTracker.Instance==null)return;
 // The main window is opened only on Layout. It is brought to front after it has been drawn once in
 // this frame.
 bool bringMainToFront=openMainRequested&&Event.current.type==EventType.Layout;if(bringMainToFront){openMainRequested=false;open=true;}
-wall.OnGUI(GetInstanceID()^unchecked((int)0x4b4d5700),CasualtyTracker.Instance,RequestMainWindow,CloseWall);
+wall.OnGUI(GetInstanceID()^0x4b4d5700,CasualtyTracker.Instance,RequestMainWindow,CloseWall);
 if(!wall.IsOpen||!open)return;
 if(wrap==null)wrap=new GUIStyle(GUI.skin.label){wordWrap=true};
 if(incidentStyle==null)incidentStyle=new GUIStyle(GUI.skin.label){alignment=TextAnchor.UpperRight,wordWrap=true};
@@ -150,7 +149,7 @@ resizeDelta=Vector2.zero;
 }
 lastRect=rect;
 if(open&&bringMainToFront)GUI.BringWindowToFront(GetInstanceID());
-if(open)indoorSignSettings.OnGUI(GetInstanceID()^unchecked((int)0x4b4d5300));
+if(open)indoorSignSettings.OnGUI(GetInstanceID()^0x4b4d5300);
 }
 void Draw(int id){
 CasualtyTracker t=CasualtyTracker.Instance;if(t==null)return;

@@ -135,7 +135,7 @@ namespace KerbalMemorial {
         /// The archive lives inside the current save's folder, so each save has its own.
         /// </summary>
         internal static string DirectoryPath =>
-            System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "saves", HighLogic.SaveFolder, "KerbalMemorial");
+            Path.Combine(KSPUtil.ApplicationRootPath, "saves", HighLogic.SaveFolder, "KerbalMemorial");
         internal static string ArchivePath => Path.Combine(DirectoryPath, "Casualties.cfg");
         /// <summary>
         /// With neither file present the result is empty. Any failure reading the main file falls

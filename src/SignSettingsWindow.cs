@@ -83,7 +83,7 @@ namespace KerbalMemorial
                 if (next == postMounted) return;
                 try
                 {
-                    KerbalMemorial.SignSettings.SaveMount(facility, next);
+                    SignSettings.SaveMount(facility, next);
                     // The choice is kept only after a successful save, so a failure leaves the
                     // stored mount selected.
                     postMounted = next;
@@ -103,10 +103,10 @@ namespace KerbalMemorial
                 // shows the stored value.
                 if (next != value)
                 {
-                    try { KerbalMemorial.SignSettings.SaveValue(facility, isWidth, next); value = next; message = ""; }
+                    try { SignSettings.SaveValue(facility, isWidth, next); value = next; message = ""; }
                     catch (Exception ex) { message = "Save failed: " + ex.Message; }
                 }
-                GUILayout.Label(KerbalMemorial.SignSettings.Format(value) + " m", GUILayout.Width(64f));
+                GUILayout.Label(SignSettings.Format(value) + " m", GUILayout.Width(64f));
             }
         }
 
