@@ -64,7 +64,7 @@ namespace KerbalMemorial
                     }
                     else if (!warned && now - started > 10f)
                     {
-                        RegisterToolbar.Log.Warning("[KerbalMemorial] Accident sign: No active editor background flag found in " + facility);
+                        RegisterToolbar.Log.Warning(Prefix + "No active editor background flag found in " + facility);
                         warned = true;
                     }
                 }
@@ -501,7 +501,7 @@ namespace KerbalMemorial
             if (shader == null) shader = Shader.Find("KSP/Diffuse");
             if (shader == null) throw new InvalidOperationException("No suitable sign shader available.");
             // 2048² RGBA32 is 16 MiB before mipmaps and about a third more with them.
-            texture = new Texture2D(2048, 2048, TextureFormat.RGBA32, true) { name = "KerbalMemorial safety sign texture" };
+            texture = new Texture2D(SafetySignArtwork.Width, SafetySignArtwork.Height, TextureFormat.RGBA32, true) { name = "KerbalMemorial safety sign texture" };
             SafetySignArtwork.Initialize(texture);
             SafetySignArtwork.Paint(texture, "--- DAYS");
             material = new Material(shader) { name = "KerbalMemorial safety sign material", mainTexture = texture };

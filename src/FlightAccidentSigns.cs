@@ -73,7 +73,7 @@ namespace KerbalMemorial
                 PresetLabel = node.GetValue("presetLabel");
                 bool memorial;
                 if (bool.TryParse(node.GetValue("memorialWall"), out memorial)) IsMemorial = memorial;
-                if (IsMemorial) { Width = 6.24f; Clearance = -0.1f; PostMounted = false; }
+                if (IsMemorial) { Width = OutdoorMemorialWall.ModelWidth; Clearance = -0.1f; PostMounted = false; }
                 bool mounted;
                 if (bool.TryParse(node.GetValue("postMounted"), out mounted)) PostMounted = mounted;
                 if (IsMemorial) LoadWallShape(node);
@@ -169,7 +169,7 @@ namespace KerbalMemorial
         /// <summary>
         /// Every layer except 2 (Unity's Ignore Raycast) and 10, the scaled scenery layer.
         /// </summary>
-        private static readonly int PlacementRaycastMask = ~(1 << 2 | 1 << 10);
+        private static readonly int PlacementRaycastMask = ~(1 << 2 | 1 << ScaledSceneryLayer);
 
         /// <summary>
         /// Starts as an empty array so LateUpdate can loop safely before Start has run.
@@ -706,7 +706,7 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
             Quaternion rotation, float frontageHalfHeight)
         {
             // Panel scale is Width / 6.24, so the default width gives 1.
-            float panel = site.Width / 6.24f;
+            float panel = site.Width / OutdoorMemorialWall.ModelWidth;
             // Every sampled point across the base must have solid ground; the wall is
             // seated on the highest of them.
             float support = -Mathf.Infinity;
@@ -790,7 +790,7 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
             if (steelShader == null || !steelShader.isSupported) steelShader = Shader.Find("Unlit/Color");
             if (faceShader == null || !faceShader.isSupported || steelShader == null || !steelShader.isSupported)
                 throw new InvalidOperationException("No suitable outdoor sign shaders.");
-            texture = new Texture2D(2048, 2048, TextureFormat.RGBA32, true);
+            texture = new Texture2D(SafetySignArtwork.Width, SafetySignArtwork.Height, TextureFormat.RGBA32, true);
             texture.name = "KerbalMemorial outdoor safety sign texture";
             // RGBA and mipmapped so distant views do not alias.
             SafetySignArtwork.Initialize(texture);

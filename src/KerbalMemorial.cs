@@ -227,7 +227,7 @@ namespace KerbalMemorial
         /// 18 names per page, and at least one page even when empty. For example, 18 gives 1 and 19
         /// gives 2.
         /// </summary>
-        public static int WallPageCount(int count) => count > 0 ? ((count - 1) / 18) + 1 : 1;
+        public static int WallPageCount(int count) => count > 0 ? ((count - 1) / MemorialPlaqueRenderer.Capacity) + 1 : 1;
         public static bool IsMemorialLoss(Casualty record)
         {
             // A missing crew member stays on the wall only while the record is open.

@@ -336,12 +336,11 @@ namespace KerbalMemorial
         {
             // GetCharacterInfo only finds glyphs already requested at the same size and style. So
             // the reference strings, "Hg" and the '?' fallback are requested along with every
-            // shown name, date and inscription. These literals must stay in step with the
-            // Reference constants.
+            // shown name, date and inscription.
             HashSet<char> nameLetters = new HashSet<char>(
-                "Jebediah KermanYear 1, Day 123Hg?");
+                ReferenceName + ReferenceDate + ReferenceHeight + "?");
             HashSet<char> inscriptionLetters = new HashSet<char>(
-                "Forever among the stars, remembered.Hg?");
+                ReferenceInscription + ReferenceHeight + "?");
             foreach (Slot item in slots)
             {
                 if (item.Root == null) continue;

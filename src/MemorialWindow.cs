@@ -311,13 +311,13 @@ using(new GUILayout.HorizontalScope()){
 GUILayout.Label(new GUIContent("Death plaque delay","Seconds of quiet after the last accident event before a new plaque appears."),GUILayout.Width(145));
 float d=(float)FatalityPlaqueQueue.ClampDelay(s.deathPlaqueDelay);
 // The stored value is clamped before display, and the slider result is rounded to 0.1 s.
-s.deathPlaqueDelay=Mathf.Round(GUILayout.HorizontalSlider(d,0,5,GUILayout.ExpandWidth(true))*10)/10f;
+s.deathPlaqueDelay=Mathf.Round(GUILayout.HorizontalSlider(d,FatalityPlaqueQueue.MinDelay,FatalityPlaqueQueue.MaxDelay,GUILayout.ExpandWidth(true))*10)/10f;
 GUILayout.Label(s.deathPlaqueDelay.ToString("F1")+" s",GUILayout.Width(60));
 }
 using(new GUILayout.HorizontalScope()){
 GUILayout.Label("Death plaque fade",GUILayout.Width(145));
 float f=(float)FatalityPlaqueQueue.ClampFadeDuration(s.deathPlaqueFadeDuration);
-s.deathPlaqueFadeDuration=Mathf.Round(GUILayout.HorizontalSlider(f,0,5,GUILayout.ExpandWidth(true))*10)/10f;
+s.deathPlaqueFadeDuration=Mathf.Round(GUILayout.HorizontalSlider(f,FatalityPlaqueQueue.MinFadeDuration,FatalityPlaqueQueue.MaxFadeDuration,GUILayout.ExpandWidth(true))*10)/10f;
 GUILayout.Label(s.deathPlaqueFadeDuration.ToString("F1")+" s",GUILayout.Width(60));
 }
 s.importExisting=GUILayout.Toggle(s.importExisting,"Import previously dead or missing Kerbals");

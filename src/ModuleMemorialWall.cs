@@ -33,7 +33,7 @@ namespace KerbalMemorial
             if (started) return;
             started = true;
             variants = part.FindModuleImplementing<ModulePartVariants>();
-            plaques = new MemorialPlaqueRenderer(name => part.FindModelTransform(name), 18);
+            plaques = new MemorialPlaqueRenderer(name => part.FindModelTransform(name), MemorialPlaqueRenderer.Capacity);
             SetPageControls();
             nextRefresh = 0;
         }

@@ -173,8 +173,7 @@ internal sealed class OutdoorMemorialWall : IDisposable {
                 material = new Material(shader);
                 material.name = "Kerbal Memorial outdoor wall material";
                 material.mainTexture = classic;
-                // 2000 is Unity's opaque geometry queue.
-                material.renderQueue = 2000;
+                material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
                 if (material.HasProperty("_Color")) material.color = Color.white;
                 // One shared material, so the theme swap in Refresh updates every renderer at
                 // once.
