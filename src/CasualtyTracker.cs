@@ -151,12 +151,12 @@ namespace KerbalMemorial
             evaDepartures.Clear();
             foreach (ConfigNode entry in node.GetNodes("EVA_DEPARTURE"))
             {
-                string vesselId = entry.GetValue("partId");
+                string partId = entry.GetValue("partId");
                 // EVA departures need a non-"0" part id and a finite, non-negative UT; anything
                 // else is ignored.
-                if (!string.IsNullOrEmpty(vesselId) && vesselId != "0" &&
+                if (!string.IsNullOrEmpty(partId) && partId != "0" &&
                     double.TryParse(entry.GetValue("ut"), NumberStyles.Float, CultureInfo.InvariantCulture, out double ut) &&
-                    ut >= 0d && !double.IsInfinity(ut)) evaDepartures[vesselId] = ut;
+                    ut >= 0d && !double.IsInfinity(ut)) evaDepartures[partId] = ut;
             }
             Persistence.ReadMissions(node, missions);
             // Every archive flag is reset, so EnsureArchive reloads and re-merges the archive for
@@ -851,10 +851,10 @@ namespace KerbalMemorial
                 deceased ?? (deceased = ReadInscriptionPool(false)));
             string MissingMessage() => PickInscription(true,
                 missing ?? (missing = ReadInscriptionPool(true)));
-            bool accountExists = Permanent && archiveLoaded;
-            if (Inscriptions.Backfill(Live.Records, accountExists ? archive : null,
+            bool archiveInUse = Permanent && archiveLoaded;
+            if (Inscriptions.Backfill(Live.Records, archiveInUse ? archive : null,
                 DeceasedMessage, MissingMessage)) archiveDirty = true;
-            if (accountExists && archiveDirty) FlushArchive();
+            if (archiveInUse && archiveDirty) FlushArchive();
         }
         private static string History(ProtoCrewMember crew)
         {
@@ -892,19 +892,19 @@ namespace KerbalMemorial
             if (!wasPermanent)
             {
                 // Checks whether the archive already carries cycle state of its own.
-                bool saveCyclesInitialized = archiveCycles.Deceased.Initialized ||
+                bool archiveCyclesInitialized = archiveCycles.Deceased.Initialized ||
                     archiveCycles.Missing.Initialized;
-                if (saveCyclesInitialized)
+                if (archiveCyclesInitialized)
                 {
                     // Adopt the archive's cycles once per load, also marking this save's
                     // unarchived messages as used.
                     if (!archiveCycleAdopted)
                     {
-                        var quicksaveRecords = Live.Records.Where(r => !archive.ContainsKey(r.Id)).ToList();
+                        var unarchivedRecords = Live.Records.Where(r => !archive.ContainsKey(r.Id)).ToList();
                         archiveCycles.Seed(Live.Records.Concat(archive.Values));
-                        archiveCycles.Deceased.Used.UnionWith(quicksaveRecords.Select(Inscriptions.FatalMessage)
+                        archiveCycles.Deceased.Used.UnionWith(unarchivedRecords.Select(Inscriptions.FatalMessage)
                             .Where(m => !string.IsNullOrWhiteSpace(m)));
-                        archiveCycles.Missing.Used.UnionWith(quicksaveRecords.Select(Inscriptions.SavedMissingMessage)
+                        archiveCycles.Missing.Used.UnionWith(unarchivedRecords.Select(Inscriptions.SavedMissingMessage)
                             .Where(m => !string.IsNullOrWhiteSpace(m)));
                         inscriptionCycles.CopyFrom(archiveCycles);
                     }

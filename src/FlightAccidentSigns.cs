@@ -361,7 +361,8 @@ namespace KerbalMemorial
 if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=" + building.name + ", id=" + building.id + ", score=" + BuildingScore(building, site.Name));
                 int score = BuildingScore(building, site.Name);
                 if (!String.IsNullOrEmpty(site.BuildingId))
-                    score = string.Equals(building.id, site.BuildingId, StringComparison.Ordinal) ? ScaledSceneryLayer : 0;
+                    // An exact id match outranks every name score.
+                    score = string.Equals(building.id, site.BuildingId, StringComparison.Ordinal) ? 10 : 0;
                 Bounds candidate; int candidateLayer;
                 // Weaker candidates are skipped before their bounds are computed.
                 if (score == 0 || score < bestScore || building.GetComponentInParent<PQSCity>() == null ||
@@ -590,8 +591,8 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
             // RotationDegrees turns only the board, independently of the facade. The textured -z
             // face looks along rotatedInward, so when rotation equals bearing the artwork faces
             // away from the wall.
-            float halfAngle = site.RotationDegrees * Mathf.Deg2Rad;
-            Vector3 rotatedInward = (north * Mathf.Cos(halfAngle) + east * Mathf.Sin(halfAngle)).normalized;
+            float rotationAngle = site.RotationDegrees * Mathf.Deg2Rad;
+            Vector3 rotatedInward = (north * Mathf.Cos(rotationAngle) + east * Mathf.Sin(rotationAngle)).normalized;
             Quaternion rotation = Quaternion.LookRotation(-rotatedInward, up);
             Vector3 rotatedSide = rotation * Vector3.right;
 
@@ -634,14 +635,14 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                 float fraction = (i == 0 ? -1f : 1f) * .28f;
                 Vector3 start = center + rotatedSide * (width * fraction) - rotatedInward * postDepth +
                                 up * (orientedBounds.extents.y + 10f);
-                if (!Ground(start, up, 2f * orientedBounds.extents.y + 100f, out topPoints[i], out int ignored)) return;
-                if (!foundFacade) collisionLayer = ignored;
+                if (!Ground(start, up, 2f * orientedBounds.extents.y + 100f, out topPoints[i], out int groundLayer)) return;
+                if (!foundFacade) collisionLayer = groundLayer;
             }
             // The board bottom sits Clearance above the higher of the two ground samples, so
             // neither post ends up underground.
-            float clearance = Mathf.Max(Vector3.Dot(topPoints[0] - center, up),
+            float groundHeight = Mathf.Max(Vector3.Dot(topPoints[0] - center, up),
                                         Vector3.Dot(topPoints[1] - center, up));
-            center = center + up * (clearance + site.Clearance + height * .5f);
+            center = center + up * (groundHeight + site.Clearance + height * .5f);
             EnsureArtwork();
             site.Building = building;
             site.Board = new GameObject("KerbalMemorial " + site.Name + " outdoor accident sign");
@@ -673,8 +674,8 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                     // Posts rise from the ground to 0.28 of the height below the board centre,
                     // hidden behind it: -0.747 m at height 2.667. The minimum of 0.01 avoids a
                     // zero or negative scale.
-                    float buriedY = -height * .28f;
-                    float postHeight = Mathf.Max(.01f, buriedY - topY);
+                    float postTop = -height * .28f;
+                    float postHeight = Mathf.Max(.01f, postTop - topY);
                     float supportHeight = Mathf.Min(postSize * .35f, postHeight);
                     GameObject post = Geometry("Support post " + (i + 1), site.Board.transform, postMesh, steelMaterial,
                                                new Vector3(postFraction, topY + postHeight * .5f, postDepth),
@@ -718,10 +719,10 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                 // Outer samples are set back by the wall's curve depth.
                 if (i != 0) start += rotation * Vector3.back *
                                      (OutdoorMemorialWall.CurveDepth(site.WallShape) * panel);
-                Vector3 point; int ignored;
-                if (!Ground(start, up, 2 * frontageHalfHeight + 100, out point, out ignored)) return;
+                Vector3 point; int groundLayer;
+                if (!Ground(start, up, 2 * frontageHalfHeight + 100, out point, out groundLayer)) return;
                 support = Mathf.Max(support, Vector3.Dot(point - center, up));
-                if (!foundFacade) collisionLayer = ignored;
+                if (!foundFacade) collisionLayer = groundLayer;
             }
             // Clearance may be negative down to -2, sinking the base into the ground.
             center = center + up * (support + site.Clearance +
@@ -877,16 +878,16 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                                                               : "MEMORIALWALL_ASTRONAUTCOMPLEX");
                     // The older single MEMORIALWALL node is the last fallback.
                     if (legacy == null && !flagpole) legacy = node.GetNode("MEMORIALWALL");
-                    Site memory = new Site("legacy");
-                    if (legacy != null) memory.LoadWallShape(legacy);
+                    Site legacySite = new Site("legacy");
+                    if (legacy != null) legacySite.LoadWallShape(legacy);
                     if (flagpole)
-                        location = memory.WallShape == MemorialWallShape.Convex
+                        location = legacySite.WallShape == MemorialWallShape.Convex
                             ? "MEMORIALWALL_FLAGPOLE_CONVEX"
-                            : (memory.WallShape == MemorialWallShape.SevenEighthsConvex
+                            : (legacySite.WallShape == MemorialWallShape.SevenEighthsConvex
                                 ? "MEMORIALWALL_FLAGPOLE_SEVENEIGHTHSCONVEX"
                                 : "MEMORIALWALL_FLAGPOLE");
                     else
-                        location = memory.WallShape == MemorialWallShape.ShallowCurved
+                        location = legacySite.WallShape == MemorialWallShape.ShallowCurved
                             ? "MEMORIALWALL_ASTRONAUTCOMPLEX_HALFCURVE"
                             : "MEMORIALWALL_ASTRONAUTCOMPLEX";
                     // Upgraded rows, expansion side and width go to every memorial site, since
@@ -894,8 +895,8 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                     foreach (Site memorial in sites)
                         if (memorial.IsMemorial && legacy != null)
                         {
-                            memorial.WallRows = memory.WallRows;
-                            memorial.ExpandLeft = memory.ExpandLeft;
+                            memorial.WallRows = legacySite.WallRows;
+                            memorial.ExpandLeft = legacySite.ExpandLeft;
                             memorial.Width = Site.Read(legacy, "widthMeters", memorial.Width, .5f, 30f);
                         }
                     settingsDirty = true;
@@ -1058,8 +1059,8 @@ if (building != null) RegisterToolbar.Log.Info(Prefix + site.Name + ", building=
                 if (site.IsMemorial && !string.Equals(site.Name, layoutMemorialLocation, StringComparison.Ordinal)) continue;
                 if (site.IsMemorial)
                 {
-                    Rect sign = GUILayoutUtility.GetRect(0, 1, GUILayout.ExpandWidth(true));
-                    if (Event.current.type == EventType.Repaint) GUI.DrawTexture(sign, Texture2D.whiteTexture);
+                    Rect separator = GUILayoutUtility.GetRect(0, 1, GUILayout.ExpandWidth(true));
+                    if (Event.current.type == EventType.Repaint) GUI.DrawTexture(separator, Texture2D.whiteTexture);
                     GUILayout.Space(6);
                 }
                 bool changed = false;

@@ -91,18 +91,18 @@ namespace KerbalMemorial
                     continue;
                 }
 
-                Casualty caption = records[index];
-                string name = string.IsNullOrEmpty(caption.Name) ? "Unknown" : caption.Name;
+                Casualty record = records[index];
+                string name = string.IsNullOrEmpty(record.Name) ? "Unknown" : record.Name;
                 // A negative or NaN DeathUT falls back to UT. A result that is negative, NaN or
                 // infinite shows "Date unknown".
-                double death = caption.DeathUT >= 0 ? caption.DeathUT : caption.UT;
+                double death = record.DeathUT >= 0 ? record.DeathUT : record.UT;
                 string date = death < 0 || double.IsNaN(death) || double.IsInfinity(death) ? "Date unknown"
                     : KSPUtil.PrintDateCompact(death, false, false);
-                string inscription = Inscriptions.Display(caption);
-                string data = caption.PortraitPng ?? "";
+                string inscription = Inscriptions.Display(record);
+                string data = record.PortraitPng ?? "";
                 // The rebuild is skipped only when every displayed string, the portrait data and
                 // the style all match what the slot last drew.
-                if (slot.Root != null && slot.Id == caption.Id && slot.Name == name && slot.Date == date
+                if (slot.Root != null && slot.Id == record.Id && slot.Name == name && slot.Date == date
                     && slot.Inscription == inscription && slot.PortraitData == data
                     && slot.Alternate == industrial)
                     continue;
@@ -112,7 +112,7 @@ namespace KerbalMemorial
                 EnsureResources();
                 Clear(slot);
                 Build(slot, name, date, inscription, data, industrial);
-                slot.Id = caption.Id;
+                slot.Id = record.Id;
                 slot.Name = name;
                 slot.Date = date;
                 slot.Inscription = inscription;

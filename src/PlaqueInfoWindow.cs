@@ -29,12 +29,12 @@ namespace KerbalMemorial{
         /// </summary>
         internal void Close(){open=false;selected=pending=null;record=null;tracker=null;scroll=Vector2.zero;full=false;ReleasePortrait();}
         internal void OnGUI(int id,CasualtyTracker current){
-            bool cursorDirty=false;
+            bool bringToFront=false;
             if(Event.current.type==EventType.Repaint){
                 if(pending!=null){
                     // A different record invalidates which optional panels were expanded.
                     if(selected!=pending){scroll=Vector2.zero;full=false;ReleasePortrait();}
-                    selected=pending;pending=null;open=true;cursorDirty=true;
+                    selected=pending;pending=null;open=true;bringToFront=true;
                 }
                 if(open){
                     tracker=current;
@@ -56,7 +56,7 @@ namespace KerbalMemorial{
             // the next frame.
             rect.x=moved.x;rect.y=moved.y;
             // A freshly opened pane is raised above the window that requested it.
-            if(cursorDirty&&open)GUI.BringWindowToFront(id);
+            if(bringToFront&&open)GUI.BringWindowToFront(id);
         }
         void Draw(int id){
             scroll=GUILayout.BeginScrollView(scroll,GUILayout.ExpandHeight(true));
