@@ -234,7 +234,6 @@ namespace KerbalMemorial
 
             Rect portrait = industrial ? new Rect(.071f, .103f, .176f, .416f)
                 : new Rect(.088f, .095f, .165f, .409f);
-            Color steel = Color.white;
             slot.Portrait = PortraitCache.Decode(data);
             if (slot.Portrait != null)
             {
@@ -252,7 +251,7 @@ namespace KerbalMemorial
                 AddQuad(rootTransform, "Portrait", portraitArea, -.008f, slot.PortraitMaterial);
             }
             else
-                AddText(rootTransform, "No\nportrait", portrait, steel, false);
+                AddText(rootTransform, "No\nportrait", portrait, Color.white, false);
 
             // Created empty and filled by RefreshLettering, because glyph UVs depend on the
             // current atlas.

@@ -80,8 +80,8 @@ namespace KerbalMemorial.Tests
         internal static string[][] Csv(string path)
         {
             string text = File.ReadAllText(path);
-            var rows = new System.Collections.Generic.List<string[]>();
-            var row = new System.Collections.Generic.List<string>();
+            var rows = new List<string[]>();
+            var row = new List<string>();
             var field = new System.Text.StringBuilder();
             bool quoted = false;
             for (int i = 0; i < text.Length; i++)
